@@ -20,4 +20,5 @@ namespace RecoverDesk {
  /// Derives from IOException, so existing IOException handlers also catch a disconnected source.
  /// </summary>
  public sealed class SourceDisconnectedException : IOException { public SourceDisconnectedException() : base("Zdrojové zařízení bylo odpojeno nebo není dostupné.") {} }
+ public sealed class HitLimitException : Exception { public HitLimitException() : base("Dosažen limit nálezů.") {} }
 }

@@ -217,6 +217,11 @@ namespace RecoverDesk
             imagePanel.Controls.Add(new Label { Text = "Podporované jsou surové obrazy IMG, DD, RAW a BIN. Je-li vedle obrazu mapa .rdmap, nepřečtené sektory se při hledání vynechají.", Dock = DockStyle.Top, Height = 56, ForeColor = Theme.Muted, Padding = new Padding(0, 14, 0, 0) });
             imagePanel.Controls.Add(imageRow); imagePanel.Controls.Add(new Label { Text = "Soubor s obrazem disku", Dock = DockStyle.Top, Height = 28, Font = Theme.Font(10.5F, true), ForeColor = Theme.Ink });
             deviceHost.Controls.Add(disks); deviceHost.Controls.Add(imagePanel); left.Controls.Add(deviceHost, 0, 1);
+            // The source bar has no room left at the default width, so this sits under the list,
+            // for a disk the list does not show. Like refreshDevices, only with the devices tab.
+            var physical = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 46, Padding = new Padding(0, 8, 0, 0) };
+            physical.Controls.Add(Theme.Button("Fyzický disk podle čísla…", ChoosePhysical, false)); deviceHost.Controls.Add(physical);
+            raw.CheckedChanged += delegate { physical.Visible = raw.Checked; };
             chosen = Theme.Label("Vyberte zdroj.", 10); chosen.Dock = DockStyle.Fill; chosen.AutoSize=false; chosen.ForeColor=Theme.Muted; chosen.TextAlign=ContentAlignment.MiddleLeft;
             left.Controls.Add(chosen, 0, 2);
 
