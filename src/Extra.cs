@@ -49,7 +49,7 @@ namespace RecoverDesk
         public ResultBrowser(RecoverDesk.Source source, System.Collections.Generic.List<RecoverDesk.Hit> hits)
         {
             this.source = source; all = hits; visible = hits; Text = "Strom složek a náhledy"; Width = 1300; Height = 850;
-            var split = new System.Windows.Forms.SplitContainer { Dock = System.Windows.Forms.DockStyle.Fill, SplitterDistance = 260 };
+            var split = new System.Windows.Forms.SplitContainer { Dock = System.Windows.Forms.DockStyle.Fill, Size = new System.Drawing.Size(1280, 740), SplitterDistance = 260 };
             tree.Dock = System.Windows.Forms.DockStyle.Fill; tree.Nodes.Add(new System.Windows.Forms.TreeNode("Všechny nálezy") { Tag = "" });
             var nodes = new System.Collections.Generic.Dictionary<string, System.Windows.Forms.TreeNode>(); nodes[""] = tree.Nodes[0];
             foreach (var h in hits) {
@@ -65,7 +65,7 @@ namespace RecoverDesk
             }
             // The node's key is the prefix that Filter matches names against.
             tree.AfterSelect += delegate(object s, System.Windows.Forms.TreeViewEventArgs e) { folder = (string)e.Node.Tag; Filter(); };
-            split.Panel1.Controls.Add(tree); var inner = new System.Windows.Forms.SplitContainer { Dock = System.Windows.Forms.DockStyle.Fill, Orientation = System.Windows.Forms.Orientation.Horizontal, SplitterDistance = 480 };
+            split.Panel1.Controls.Add(tree); var inner = new System.Windows.Forms.SplitContainer { Dock = System.Windows.Forms.DockStyle.Fill, Orientation = System.Windows.Forms.Orientation.Horizontal, Size = new System.Drawing.Size(1020, 740), SplitterDistance = 480 };
             grid.Dock = System.Windows.Forms.DockStyle.Fill; grid.VirtualMode = true; grid.ReadOnly = true; grid.AllowUserToAddRows = false; grid.RowHeadersVisible = false; Theme.Apply(this); Theme.Grid(grid); grid.SelectionMode = System.Windows.Forms.DataGridViewSelectionMode.FullRowSelect; grid.AutoSizeColumnsMode = System.Windows.Forms.DataGridViewAutoSizeColumnsMode.Fill;
             foreach (var c in new[] { "Název / cesta", "Typ", "Bajty", "Stav", "Změněno" }) grid.Columns.Add(c, c);
             // In virtual mode, cells are produced on demand from visible. The index guard covers

@@ -554,7 +554,7 @@ void LoadSession() {
             try {
                 var session = Session.Load(ofd.FileName);
                 try { loaded = session.Open(); }
-                catch (FileNotFoundException) {
+                catch (IOException ex) when (ex is FileNotFoundException || ex is DirectoryNotFoundException) {
                     // A missing raw device cannot be relocated by picking a file, so the error is
                     // passed on.
                     if (session.Raw) throw;

@@ -7,7 +7,7 @@ public sealed class RamBrowser:Form{
   grid.Dock=DockStyle.Fill;grid.ReadOnly=true;grid.AllowUserToAddRows=false;grid.RowHeadersVisible=false;grid.SelectionMode=DataGridViewSelectionMode.FullRowSelect;grid.MultiSelect=true;grid.AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill;
   // Each row's Tag holds its Hit, and the other handlers read it back from there.
   foreach(string c in new[]{"Název","Typ","Bajty"})grid.Columns.Add(c,c);foreach(Hit h in snapshots){int i=grid.Rows.Add(h.Name??"(podle obsahu)",h.Type,h.Length);grid.Rows[i].Tag=h;}
-  grid.SelectionChanged+=(s,e)=>{if(grid.SelectedRows.Count==1)quick.ShowHit(source,(Hit)grid.SelectedRows[0].Tag);else quick.Clear("Vyberte jeden soubor pro náhled.");};grid.CellDoubleClick+=(s,e)=>Edit();
+  grid.SelectionChanged+=(s,e)=>{if(grid.SelectedRows.Count==1)quick.ShowHit(source,(Hit)grid.SelectedRows[0].Tag);else quick.Clear("Vyberte jeden soubor pro náhled.");};grid.CellDoubleClick+=(s,e)=>Edit();quick.OpenRequested+=Edit;
   split.Panel1.Controls.Add(grid);split.Panel2.Controls.Add(quick);Controls.Add(split);FlowLayoutPanel bottom=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=85};bottom.Controls.Add(Theme.Button("Editor / HEX",Edit,false));bottom.Controls.Add(Theme.Button("Obnovit vybrané z RAM",()=>Save(),true));bottom.Controls.Add(Theme.Button("Zastavit zápis",()=>{if(cancel!=null)cancel.Cancel();},false));status.AutoSize=true;status.Padding=new Padding(5,12,0,0);bottom.Controls.Add(partial);bottom.Controls.Add(status);Controls.Add(bottom);
   // While a restore runs, closing is refused and the restore is cancelled instead, so the user has
   // to close again once it stops.
