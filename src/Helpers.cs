@@ -43,11 +43,14 @@ namespace RecoverDesk {
 
  public static class RecoveryScanner {
   public static void Run(Source source,int mode,RecoveryPolicy policy,CancellationToken token,Action<Hit> found,Action<long,long,int> progress,Action<long,long,string> phase,IEnumerable<Hit> existing,long start=0,Func<Hit,bool> keep=null){
-   HitIndex index=new HitIndex(existing,policy.Merge);int count=0;
+   HitIndex index=new HitIndex(existing,policy.Merge);int count=0;bool carving=false;
    Action<Hit> report=hit=>{
     token.ThrowIfCancellationRequested();
     if(keep!=null&&!keep(hit))return;
     if(!index.Add(hit))return;
+    // Metadata hits count toward the limit only once the list keeps them; carving keeps its own
+    // limit in Engine.Scan.
+    if(!carving&&count>=Engine.Limit)throw new HitLimitException();
     // Integrity checks run with the window opened to the whole source and restored afterwards,
     // even on failure.
     if(mode==2&&!hit.Partial){long ss=source.WindowStart,se=source.WindowEnd;
@@ -66,6 +69,7 @@ namespace RecoverDesk {
      if(policy.FreeOnly)throw new IOException("Volné místo nelze spolehlivě určit. Vypněte volbu Jen volné místo nebo použijte jiný obraz.",e);
     }
    }
+   carving=true;
    if(!policy.FreeOnly){phase(0,1,"Hloubkové hledání podle obsahu");Engine.Scan(source,ExtensionFilter.AllScanTypes(),token,progress,report,start,mode==2,true,-1,keep);return;}
    if(maps.Count==0)throw new IOException("Není dostupná mapa podporovaného svazku.");
    phase(0,1,"Sestavuji rozsahy volných clusterů");

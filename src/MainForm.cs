@@ -575,7 +575,7 @@ void LoadSession() {
                 scanPosition = session.Position; scanTypes = session.Types; scanMode = session.Mode; scanPolicy = session.Policy; scanFilter = null; ramStore.Clear(); mode.SelectedIndex = scanMode;
                 displayFilter = session.Filter; filterPicker.Set(displayFilter);
                 setup = new ScanSetup { SourcePath = session.PathName, Raw = session.Raw, DisplayName = session.Raw ? session.PathName : Path.GetFileName(session.PathName),
-                    Mode = session.Mode, Destination = dest.Text, Filter = displayFilter.Copy() };
+                    Mode = session.Mode, Destination = dest.Text, Filter = displayFilter.Copy(), Policy = policy.Copy(), ImageFirst = policy.ImageFirst };
                 UpdateHeader();
                 hits.Clear(); grid.Rows.Clear(); pending = new ConcurrentQueue<Hit>();
                 // Saved hits go through the queue, so the restored filter decides which of them

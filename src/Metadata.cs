@@ -119,11 +119,11 @@ public static class Metadata {
  }
 public static void Scan(Source s,CancellationToken token,Action<Hit> found,Action<long,long,string> progress,Action<AllocationMap> allocation=null){
  var volumes=Volumes(s);if(volumes.Count==0)throw new IOException("Rychlý režim nenašel podporovaný NTFS/FAT32/exFAT svazek. Vyberte hloubkový režim.");
- int count=0;Action<Hit> emit=h=>{token.ThrowIfCancellationRequested();
-  // Oversized hits and names with control characters are dropped silently. The limit counts only
-  // emitted hits.
+ Action<Hit> emit=h=>{token.ThrowIfCancellationRequested();
+  // Oversized hits and names with control characters are dropped silently. The hit limit is left
+  // to the caller, which counts only the hits that its list keeps.
   if(h.Length<0||h.Length>Max)return;if((h.Name??"").Any(c=>char.IsControl(c)))return;
-  h.Type=TypeName(h.Name??"");if(++count>Engine.Limit)throw new HitLimitException();found(h);};
+  h.Type=TypeName(h.Name??"");found(h);};
  foreach(var origin in volumes){token.ThrowIfCancellationRequested();string fs=Recognize(s.Bytes(origin,512));
   if(fs=="NTFS")NTFS(s,origin,token,emit,progress,allocation);else FAT(s,origin,fs=="exFAT",token,emit,progress,allocation);}
  progress(1,1,"Metadata dokončena");

@@ -10,8 +10,6 @@ namespace RecoverDesk {
 /// guarded by one lock.
 /// </summary>
 public sealed class RamStore {
-    // The largest byte array .NET Framework allows.
-    const long MaxArray = 0x7FFFFFC7;
     const int Block = 1 << 20;
     readonly object gate = new object();
     readonly List<Hit> kept = new List<Hit>();
@@ -29,7 +27,6 @@ public sealed class RamStore {
     public void Keep(Source source, Hit hit, long limit, CancellationToken token) {
         lock (gate) {
             if (hit.CachedBytes != null) return;
-            if (hit.Length < 0 || hit.Length > MaxArray) throw new IOException("Soubor je pro uchování v RAM příliš velký.");
             if (used + hit.Length > limit) throw new IOException("Soubor se nevejde do rozpočtu RAM.");
             used += hit.Length;
         }

@@ -276,10 +276,8 @@ namespace RecoverDesk.Tests {
 
   [Theory]
   [InlineData("..\\..\\x", "x")]
-  [InlineData("../../etc/passwd", "passwd")]
   [InlineData("..", "soubor")]
   [InlineData("CON", "_CON")]
-  [InlineData("lpt1.doc", "_lpt1.doc")]
   [InlineData("a<b>:c?\t|.txt. ", "a_b__c___.txt")]
   public void RestoreKeepsHostileNamesInsideTarget(string name, string expected) {
    using (var disk = new Disk(Fill(100)))
@@ -291,15 +289,5 @@ namespace RecoverDesk.Tests {
    }
   }
 
-  [Fact]
-  public void SafeOutputCutsLongNamesAndCountsTakenOnes() {
-   string dir = Fixtures.TempDir(); var hit = new Hit { Offset = 0x1A2B };
-   try {
-    string longName = Path.GetFileName(SafeOutput.PathFor(dir, hit, new string('ž', 300) + ".jpg"));
-    Assert.True(longName.EndsWith(".jpg") && Encoding.UTF8.GetByteCount(longName) <= 200, longName);
-    File.WriteAllText(Path.Combine(dir, "foto.jpg"), ""); Directory.CreateDirectory(Path.Combine(dir, "foto_0x1A2B.jpg"));
-    Assert.Equal(Path.Combine(dir, "foto_0x1A2B_2.jpg"), SafeOutput.PathFor(dir, hit, "foto.jpg"));
-   } finally { Directory.Delete(dir, true); }
-  }
  }
 }

@@ -19,9 +19,9 @@ namespace RecoverDesk.Tests {
   static uint Crc(byte[] b) { uint c = 0xFFFFFFFF; foreach (byte x in b) { c ^= x; for (int k = 0; k < 8; k++) c = (c >> 1) ^ (0xEDB88320 & (uint)-(int)(c & 1)); } return ~c; }
   static string Image(string dir, long size) { string img = Path.Combine(dir, "disk.img"); using (var f = File.Create(img)) f.SetLength(size); return img; }
 
-  static List<Hit> Run(string img, int mode, RecoveryPolicy policy, List<Hit> hits = null) {
+  static List<Hit> Run(string img, int mode, RecoveryPolicy policy, List<Hit> hits = null, IEnumerable<Hit> existing = null) {
    hits = hits ?? new List<Hit>();
-   using (var s = new Source(img, false)) RecoveryScanner.Run(s, mode, policy, CancellationToken.None, hits.Add, (p, t, n) => { }, (p, t, m) => { }, new Hit[0]);
+   using (var s = new Source(img, false)) RecoveryScanner.Run(s, mode, policy, CancellationToken.None, hits.Add, (p, t, n) => { }, (p, t, m) => { }, existing ?? new Hit[0]);
    return hits;
   }
   /// <summary>Mode 0 scan; each hit by name with the bytes Metadata.Read gives for it.</summary>
@@ -189,15 +189,19 @@ namespace RecoverDesk.Tests {
   }
 
   [Fact]
-  public void HitLimitEndsMetadataScansWithHitLimitException() {
+  public void HitLimitEndsMetadataScansCountingOnlyTheHitsTheListKeeps() {
    byte[] big, notes; string img = Fat("plain", out big, out notes);
    int old = Engine.Limit; Engine.Limit = 1;
-   var quick = new List<Hit>(); var names = new List<Hit>();
+   var quick = new List<Hit>(); var names = new List<Hit>(); List<Hit> resumed;
    try {
     Assert.Throws<HitLimitException>(() => Run(img, 0, new RecoveryPolicy(), quick));
     Assert.Throws<HitLimitException>(() => Run(img, 1, new RecoveryPolicy { Names = true, FreeOnly = true }, names));
+    // The record already listed and the records that FreeOnly without names discards count nothing.
+    resumed = Run(img, 0, new RecoveryPolicy(), null, quick);
+    Run(img, 1, new RecoveryPolicy { Names = false, FreeOnly = true });
    } finally { Engine.Limit = old; }
    Assert.Single(quick); Assert.Single(names);
+   Assert.NotEqual(quick[0].Name, Assert.Single(resumed).Name);
   }
 
   [Fact]

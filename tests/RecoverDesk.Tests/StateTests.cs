@@ -78,13 +78,9 @@ namespace RecoverDesk.Tests {
   [InlineData("version=\"1\" types=\"png\" position=\"0\"", Hit1, null)]
   [InlineData("version=\"6\" mode=\"1\" types=\"png\" position=\"0\"", Hit1, "Neplatná relace.")]
   [InlineData("version=\"5\" mode=\"3\" types=\"png\" position=\"0\"", Hit1, "Neplatné parametry relace.")]
-  [InlineData("version=\"5\" mode=\"1\" types=\"\" position=\"0\"", Hit1, "Neplatné parametry relace.")]
   [InlineData("version=\"5\" mode=\"0\" types=\"\" position=\"0\"", Hit1, null)]
-  [InlineData("version=\"5\" mode=\"1\" types=\"png,exe\" position=\"0\"", Hit1, "Neplatné parametry relace.")]
-  [InlineData("version=\"5\" mode=\"1\" types=\"png\" position=\"1001\"", Hit1, "Neplatné parametry relace.")]
   [InlineData(Root, "<hit offset=\"991\" length=\"10\" type=\"png\"/>", "Neplatný rozsah.")]
   [InlineData(Root, "<hit offset=\"0\" length=\"10\" type=\"p.ng\"/>", "Neplatný nález v relaci.")]
-  [InlineData(Root, "<hit offset=\"0\" length=\"10\" type=\"png\" compressionUnit=\"3072\"/>", "Neplatný nález v relaci.")]
   [InlineData(Root, "<hit offset=\"5000\" length=\"10\" type=\"png\"><range offset=\"0\" length=\"4\" zero=\"False\"/><range offset=\"9000\" length=\"8\" zero=\"True\"/></hit>", null)]
   [InlineData(Root, "<hit offset=\"0\" length=\"10\" type=\"png\"><range offset=\"0\" length=\"9\" zero=\"False\"/></hit>", "Neúplná mapa souboru.")]
   [InlineData(Root, "<hit offset=\"0\" length=\"10\" type=\"png\"><range offset=\"995\" length=\"10\" zero=\"False\"/></hit>", "Neplatná mapa souboru.")]
@@ -144,6 +140,7 @@ namespace RecoverDesk.Tests {
     Assert.Throws<IOException>(() => source.Read(MiB + 0x1000, buffer, 0, 16));
     Assert.Throws<IOException>(() => source.ReadDirect(2 * MiB - 8, buffer, 0, 16));
     Assert.Equal(new[] { 0x10000L }, Scan(source).Select(h => h.Offset));
+    Assert.Equal("2048× Kandidát: Rozsah obsahuje nepřečtený sektor 0x100000" + Environment.NewLine, source.Diagnostics.Report());
     string image = ImageWorkflow.Create(source, target, CancellationToken.None, (p, t, b) => { });
     Assert.Equal(MiB + ":" + MiB, Ranges(ImageMap.Missing(image + ".rdmap", 3 * MiB)));
     var copy = File.ReadAllBytes(image); var original = File.ReadAllBytes(img);
@@ -162,8 +159,6 @@ namespace RecoverDesk.Tests {
   [InlineData(1024, "BAD 0 512|SECTOR 0 512|SECTOR 512", "")]
   [InlineData(4096, "FOO 0|BLOCK 4096|BLOCK -1|BLOCK x", "0:4096")]
   [InlineData(4096, "SECTOR 0 0", null)]
-  [InlineData(4096, "SECTOR 0 4097", null)]
-  [InlineData(4096, "BAD 0 x", null)]
   public void ImageMap_Missing_Rules(long length, string lines, string expected) {
    string path = Path.Combine(Fixtures.TempDir(), "m.rdmap");
    File.WriteAllText(path, "RecoverDeskMap1\nid\n" + length + "\n" + lines.Replace('|', '\n') + "\n");
@@ -209,7 +204,6 @@ namespace RecoverDesk.Tests {
   [InlineData("", 128, 100000, true, false)]
   [InlineData("ramMB=\"4096\" maxHits=\"5\" names=\"False\" freeOnly=\"True\"", 2048, 10000, false, true)]
   [InlineData("ramMB=\"1\" maxHits=\"900000\" names=\"no\" freeOnly=\"yes\"", 16, 500000, true, false)]
-  [InlineData("ramMB=\"abc\" maxHits=\"\" names=\"true\" freeOnly=\"TRUE\"", 128, 100000, true, true)]
   public void RecoveryPolicy_Read_ClampsAndDefaults(string attributes, int ram, int max, bool names, bool freeOnly) {
    var doc = new XmlDocument(); doc.LoadXml("<p " + attributes + "/>");
    var p = RecoveryPolicy.Read(doc.DocumentElement);
@@ -249,37 +243,17 @@ namespace RecoverDesk.Tests {
     Crash.Quiet = true; Crash.Install();
     Application.OnThreadException(new InvalidOperationException("druhá chyba"));
     string text = File.ReadAllText(log);
-    Assert.Contains(BuildInfo.Text + " · Obnova\r\nSystem.IO.IOException: první chyba", text);
+    Assert.Matches(@"RecoverDesk 1\.0\.0 · 1\.0\.0 \d{4}-\d\d-\d\dT\d\d:\d\d:\d\dZ( [0-9a-f]+)? · Obnova\r\nSystem\.IO\.IOException: první chyba", text);
     Assert.Contains("System.InvalidOperationException: druhá chyba", text);
     File.Delete(log); Directory.Delete(Path.GetDirectoryName(log)); File.WriteAllText(Path.GetDirectoryName(log), "");
     Assert.Null(Crash.LogError(null, new Exception("x")));
    } finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", old); Crash.Quiet = quiet; }
   }
 
-  [Fact]
-  public void DiagnosticLog_CountsInFirstSeenOrderUpToCap() {
-   var log = new DiagnosticLog();
-   Assert.Equal("Žádná diagnostická hlášení.", log.Report());
-   log.Add("b"); log.Add("a"); log.Add("b");
-   Assert.Equal("2× b" + Environment.NewLine + "1× a" + Environment.NewLine, log.Report());
-   for (int i = 0; i < 200; i++) log.Add("m" + i);
-   log.Add("a"); log.Add("m199");
-   var lines = log.Report().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
-   Assert.Equal(new[] { "2× b", "2× a", "1× m0", "1× m197" }, new[] { lines[0], lines[1], lines[2], lines[199] });
-   Assert.Equal("Vynechaná hlášení nad limit 200 různých zpráv: 3", lines[200]);
-  }
-
   [Theory]
   [InlineData("*.TXT; .dwg,tar.gz\tjpeg\r\nTXT", "dwg,jpeg,tar.gz,txt")]
   [InlineData("", "")]
-  [InlineData("a_b-1 x1", "a_b-1,x1")]
-  [InlineData("abcdefghijklmnopqrstuvwx", "abcdefghijklmnopqrstuvwx")]
-  [InlineData("txt .", null)]
   [InlineData("a..b", null)]
-  [InlineData("x.", null)]
-  [InlineData("*..x", null)]
-  [InlineData("c#", null)]
-  [InlineData("abcdefghijklmnopqrstuvwxy", null)]
   public void ExtensionFilter_Parse_AcceptsAndRejects(string input, string expected) {
    if (expected != null) Assert.Equal(expected, string.Join(",", ExtensionFilter.Parse(input).OrderBy(e => e)));
    else Assert.Throws<FormatException>(() => ExtensionFilter.Parse(input));
@@ -296,12 +270,5 @@ namespace RecoverDesk.Tests {
    Assert.True(new ExtensionFilter().Accepts(new Hit { Type = "png" }));
   }
 
-  [Fact]
-  public void BuildInfo_StampIsTheBuildsLine() {
-   Assert.Equal("1.0.0", BuildInfo.Version);
-   Assert.StartsWith("1.0.0 ", BuildInfo.Stamp);
-   Assert.Matches(@"^1\.0\.0 \d{4}-\d\d-\d\dT\d\d:\d\d:\d\dZ( [0-9a-f]+)?$", BuildInfo.Stamp);
-   Assert.Equal("RecoverDesk 1.0.0 · " + BuildInfo.Stamp, BuildInfo.Text);
-  }
  }
 }

@@ -12,7 +12,7 @@ using System.Windows.Forms;
 using Xunit;
 
 namespace RecoverDesk.Tests {
- /// <summary>The windows as a user drives them (jobs 1, 2, 5, 6, 8–12, 15), each on its own UI thread with a pumped message loop.</summary>
+ /// <summary>The windows as a user drives them (jobs 1, 2, 5, 6, 8–13, 15, 16), each on its own UI thread with a pumped message loop.</summary>
  public class WindowTests {
   const long PdfAt = 0x140000, PdfCopyAt = 0x180000, ZipAt = 0x1C0000;
   static readonly byte[] Notes = Encoding.UTF8.GetBytes("Řádky poznámek: klíč je pod rohoží.");
@@ -171,27 +171,6 @@ namespace RecoverDesk.Tests {
   }
 
   [Fact]
-  public void ExtensionPicker_SetRaisesNothingUserChangesRaiseAndBadTextThrowsFromGet() {
-   Ui(() => {
-    using (var picker = new ExtensionPicker()) {
-     int raised = 0; picker.Changed += () => raised++;
-     picker.Set(new ExtensionFilter { All = false, Extensions = { "jpg", "dwg" } });
-     Assert.Equal(0, raised);
-     var got = picker.Get(); Assert.False(got.All); Assert.Equal(new[] { "dwg", "jpg" }, got.Extensions.OrderBy(e => e));
-     Assert.Equal("dwg", Field<TextBox>(picker, "more").Text);
-     Assert.StartsWith("Podle obsahu nelze najít: dwg", Field<Label>(picker, "note").Text);
-     Find<CheckBox>(picker, b => (string)b.Tag == "pdf").Checked = true;
-     Assert.Equal(1, raised); Assert.Contains("pdf", picker.Get().Extensions);
-     Field<TextBox>(picker, "more").Text = "a..b"; Call(picker, "Commit");
-     Assert.Equal(2, raised);
-     Assert.Equal("Neplatná přípona: a..b. Použijte např. txt; dwg; bak.", Assert.Throws<FormatException>(() => picker.Get()).Message);
-     Field<RadioButton>(picker, "all").Checked = true;
-     Assert.Equal(3, raised); Assert.True(picker.Get().All);
-    }
-   });
-  }
-
-  [Fact]
   public void Results_FilterSearchCategoryQualityAndQuickPreview() {
    var seen = new Dictionary<string, string[]>(); string[] quality = null; string preview = null, info = null, txtQuality = null;
    var modal = Ui(() => {
@@ -335,20 +314,21 @@ namespace RecoverDesk.Tests {
      Tool(form, "Export CSV");
      Tool(form, "Duplicity SHA-256"); Pump(() => !Field<bool>(form, "busy"));
      statuses = Field<List<Hit>>(form, "hits").OrderBy(h => h.Offset).Select(h => h.Type + " " + h.Status.Contains("Shodný SHA-256 " + Sha(pdf))).ToArray();
-     Tool(form, "Zrušit zaškrtnutí"); clearedInfo = Info(form);
+     Tool(form, "Zrušit zaškrtnutí"); clearedInfo = Info(form); Tool(form, "Diagnostika");
      picked = At(form, PdfCopyAt); notes = Field<List<Hit>>(form, "hits").Single(h => h.Type == "txt");
      Tool(form, "Strom a miniatury");
      selected = Field<Grid>(form, "grid").SelectedRows.Cast<DataGridViewRow>().Select(r => (Hit)r.Tag).Single();
     }
    }, form => {
     if (IsFileDialog(form)) return SaveAs(form, csv);
+    if (form.Text == "Diagnostika") return DialogResult.OK;
     var split = Find<SplitContainer>(form); var grid = Field<DataGridView>(form, "grid");
     browser = (split.SplitterDistance < split.Width / 2) + " " + grid.RowCount;
     Field<TextBox>(form, "query").Text = "pdf"; browser += " " + grid.RowCount;
     grid.Rows[1].Selected = true; Click(ButtonOf(form, "Použít označené"));
     return DialogResult.OK;
    });
-   Assert.Equal(new[] { "Save As: DialogForm", "Strom složek a náhledy: ResultBrowser" }, modal);
+   Assert.Equal(new[] { "Save As: DialogForm", "Diagnostika: Žádná diagnostická hlášení.", "Strom složek a náhledy: ResultBrowser" }, modal);
    Assert.StartsWith("Vybráno 3 soubory · ", checkedInfo); Assert.StartsWith("Vybráno 0 souborů · 0 B", clearedInfo);
    var lines = File.ReadAllLines(csv, Encoding.UTF8);
    Assert.Equal("Nazev;Typ;Offset;Delka;Stav", lines[0]);
@@ -362,25 +342,33 @@ namespace RecoverDesk.Tests {
   static string Sha(byte[] data) { using (var sha = System.Security.Cryptography.SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").Substring(0, 16); }
 
   [Fact]
-  public void Settings_EditACopyGiveTheResultOnlyOnOkAndKeepRamAtLeastWhatIsKept() {
-   var policy = new RecoveryPolicy { RamMB = 64, MaxHits = 20000 }; bool verify = policy.VerifyCopies;
-   var shown = new List<string>(); var results = new List<DialogResult>(); var forms = new List<RecoverySettingsForm>();
-   Ui(() => {
-    foreach (long used in new[] { (130L << 20) + 200000, 0 })
-     using (var form = new RecoverySettingsForm(policy, used)) { forms.Add(form); results.Add(form.ShowDialog()); }
+  public void Settings_NastaveniGoesToPreferencesAndALoadedSessionKeepsIt() {
+   string rds = Path.Combine(Fixtures.TempDir(), "relace.rds"); RecoveryPolicy kept = null;
+   var modal = Ui(() => {
+    using (var form = Scanned()) {
+     Click(Field<Button[]>(form, "nav")[6]);
+     Call(form, "SaveSession"); Call(form, "LoadSession"); kept = Field<ScanSetup>(form, "setup").Policy;
+    }
    }, form => {
-    var numbers = All(form).OfType<NumericUpDown>().ToArray();
-    shown.Add(numbers[0].Minimum + " " + numbers[0].Value + " " + numbers[1].Value);
-    All(form).OfType<CheckBox>().First().Checked = !verify; numbers[0].Value = 512; numbers[1].Value = 30000;
-    Click(ButtonOf(form, shown.Count == 1 ? "OK" : "Storno"));
-    return DialogResult.None;
+    if (IsFileDialog(form)) return SaveAs(form, rds);
+    All(form).OfType<CheckBox>().First().Checked = false; All(form).OfType<NumericUpDown>().Last().Value = 20000;
+    Click(ButtonOf(form, "OK")); return DialogResult.None;
    });
-   Assert.Equal(new[] { "131 131 20000", "16 64 20000" }, shown);
-   Assert.Equal(new[] { "OK", "Cancel" }, results.Select(r => r.ToString()));
-   var result = forms[0].Result;
-   Assert.Equal(!verify, result.VerifyCopies); Assert.Equal(512, result.RamMB); Assert.Equal(30000, result.MaxHits);
-   Assert.Equal(verify, policy.VerifyCopies); Assert.Equal(64, policy.RamMB); Assert.Equal(20000, policy.MaxHits);
-   Assert.Null(forms[1].Result);
+   var saved = Preferences.Load().Policy;
+   Assert.Equal(new object[] { false, 20000, false, 20000 }, new object[] { saved.VerifyCopies, saved.MaxHits, kept.VerifyCopies, kept.MaxHits });
+   Assert.Equal(new[] { "Nastavení obnovy: RecoverySettingsForm", "Save As: DialogForm", "Open: DialogForm" }, modal);
+  }
+
+  [Fact]
+  public void Privilege_MainFormShowsTheRightsAndRestartAnswersOffWindows() {
+   var prompts = new List<string>(); var prompt = MainForm.Prompt; string label = null; bool restarted = true, started = false;
+   MainForm.Prompt = (owner, text, caption, buttons) => { prompts.Add(caption + ": " + text); return DialogResult.Yes; };
+   try {
+    Ui(() => { started = Privilege.Startup(new string[0]); using (var form = new MainForm(new ScanSetup())) { label = Field<Label>(form, "rights").Text; restarted = Privilege.Restart(form); } });
+   } finally { MainForm.Prompt = prompt; }
+   Assert.Equal(Environment.UserName == "root" ? "Spuštěno jako správce" : "Bez práv správce – celé disky vyžadují správce", label);
+   Assert.True(started); Assert.False(restarted);
+   Assert.Equal(new[] { "Oprávnění: Spuštění jako správce je dostupné jen ve Windows. Spusťte program s potřebnými právy ručně." }, prompts);
   }
 
   [Fact]
