@@ -255,7 +255,7 @@ namespace RecoverDesk
             header.Controls.Add(open);
             details.Paint += delegate(object sender, PaintEventArgs e)
             {
-                int y = 8;
+                int y = Theme.S(8);
                 foreach (KeyValuePair<string, string> row in rows)
                 {
                     TextRenderer.DrawText(e.Graphics, row.Key + ":", Theme.Font(9, false),
@@ -265,7 +265,7 @@ namespace RecoverDesk
                         new Rectangle(Theme.S(90), y, Math.Max(Theme.S(10),
                         details.Width - Theme.S(92)), Theme.S(20)),
                         Theme.Ink, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
-                    y += 21;
+                    y += Theme.S(21);
                 }
             };
             Controls.Add(text);

@@ -136,15 +136,17 @@ public MainForm(ScanSetup configuration) {
                 + " / " + FormatBytes(source.Length) + " · I/O " + FormatBytes(Interlocked.Read(ref source.BytesRead))) + " · Nalezeno " + hits.Count + " · Zobrazeno " + grid.Rows.Count
                 + (scanMode == 0 ? " · " + metadataStatus : "");
             var elapsedTimer = scanClock.Elapsed; var seconds = elapsedTimer.TotalSeconds;
+            // Hours are counted past a day, so 26 hours show as 26:00:00.
+            Func<TimeSpan, string> clock = t => ((long)t.TotalHours).ToString("00") + t.ToString(@"\:mm\:ss");
             // Example: 100 GB left at 50 MB/s gives 2048 s, shown as 00:34:08. The estimate is
             // capped at 31,536,000 seconds, so TimeSpan stays in range when the rate is tiny. Mode
             // 0 has no byte progress and shows no estimate.
             var rate = seconds > 0 ? (position - scanStart) / seconds : 0; var remaining = scanMode != 0 && rate > 0
-                ? TimeSpan.FromSeconds(Math.Min(31536000.0, (source.Length - position) / rate)).ToString(@"hh\:mm\:ss") : "—";
+                ? clock(TimeSpan.FromSeconds(Math.Min(31536000.0, (source.Length - position) / rate))) : "—";
             status.Text += string.IsNullOrEmpty(scanPhase) ? "" : " · " + scanPhase;
             UpdateCard();
             // Mode 0 reports records and directories per second instead of bytes per second.
-            status.Text += " · Čas " + scanClock.Elapsed.ToString(@"hh\:mm\:ss") + " · "
+            status.Text += " · Čas " + clock(scanClock.Elapsed) + " · "
                 + (scanMode == 0 ? (seconds > 0 ? (Interlocked.Read(ref metadataDone) / seconds).ToString("0") + " položek/s" : "—")
                 : FormatBytes((long)rate) + "/s · Zbývá přibl. " + remaining);
         }
@@ -565,8 +567,10 @@ void LoadSession() {
                         loaded = session.OpenAt(dialog.FileName, true);
                     }
                 }
+                // The fingerprint is taken before the current source is disposed, so a read error
+                // leaves the current source in use.
+                expectedSourceFingerprint = MemoryTools.Fingerprint2(loaded);
                 if (source != null) source.Dispose(); source = loaded;
-                expectedSourceFingerprint = MemoryTools.Fingerprint2(source);
                 // loaded is cleared once source owns it, so the catch below cannot dispose the
                 // source now in use.
                 loaded = null;
@@ -580,7 +584,7 @@ void LoadSession() {
                 hits.Clear(); grid.Rows.Clear(); pending = new ConcurrentQueue<Hit>();
                 // Saved hits go through the queue, so the restored filter decides which of them
                 // get grid rows.
-                foreach (var hit in session.Hits) pending.Enqueue(hit); DrainResults(int.MaxValue);
+                foreach (var hit in session.Hits) pending.Enqueue(hit); DrainResults(int.MaxValue); ClearChecks();
                 if (session.Raw) {
                     // Takes two characters after a four-character prefix. For a volume path of the
                     // form \\.\C: this is the drive letter and colon, matched against the drive
@@ -1000,9 +1004,10 @@ void OpenMap() {
     if (busy || source == null) return;
     using (var map = new DiskMapView(source.Length, hits, source.ErrorRanges())) {
         if (map.ShowDialog(this) != DialogResult.OK || map.Selected == null) return;
-        // The filter, category chips aside, and the search text are cleared, so the hit chosen on
-        // the map is certain to have a row to select.
-        displayFilter = new ExtensionFilter(); filterPicker.Set(displayFilter); query.Text = ""; RebuildGrid();
+        // The filter and the search text are cleared, and the category too when the hit is of
+        // another kind, so the hit chosen on the map is certain to have a row to select.
+        displayFilter = new ExtensionFilter(); filterPicker.Set(displayFilter); query.Text = "";
+        if (category >= 0 && Kinds.Of(map.Selected) != category) SetCategory(-1); else RebuildGrid();
         grid.ClearSelection();
         foreach (DataGridViewRow row in grid.Rows) if (ReferenceEquals(row.Tag, map.Selected)) {
             row.Selected = true; grid.FirstDisplayedScrollingRowIndex = row.Index; break;
@@ -1332,8 +1337,8 @@ void ShowFilters(Control anchor) {
     filterPicker.Dock = DockStyle.None; filterPicker.Size = host.Size;
     drop.Items.Add(host);
     // The picker is taken out of the host on close, so the same control can be hosted again next
-    // time.
-    drop.Closed += delegate { chips[5].Active = !displayFilter.All; drop.Items.Remove(host); };
+    // time. Disposal of the drop-down is posted rather than done inside its own Closed event.
+    drop.Closed += delegate { chips[5].Active = !displayFilter.All; drop.Items.Remove(host); BeginInvoke(new Action(drop.Dispose)); };
     filterPicker.Size = host.Size;
     drop.Show(anchor, new Point(0, anchor.Height + 2));
 }

@@ -48,8 +48,9 @@ namespace RecoverDesk {
    // Pending edits of the old page are committed first. On failure the spinner is restored under
    // loading, so the handler does not re-enter.
    page.ValueChanged+=(s,e)=>{if(loading)return;try{ApplyHex();pageIndex=(int)page.Value-1;LoadPage();}catch(Exception ex){loading=true;page.Value=pageIndex+1;loading=false;MessageBox.Show(this,ex.Message,"HEX stránka");}};
-   // Text is committed with the old encoding before switching, then redecoded with the new one.
-   encodingBox.SelectedIndexChanged+=(s,e)=>{if(loading)return;try{ApplyText();encoding=encodingBox.SelectedIndex==1?Encoding.GetEncoding(1250,EncoderFallback.ExceptionFallback,DecoderFallback.ExceptionFallback):encodingBox.SelectedIndex==2?new UnicodeEncoding(false,false,true):encodingBox.SelectedIndex==3?new UnicodeEncoding(true,false,true):new UTF8Encoding(false,true);LoadText();}catch(Exception ex){MessageBox.Show(this,ex.Message,"Kódování");}};
+   // Text is committed with the old encoding before switching, then redecoded with the new one. On
+   // failure the box shows the encoding still in use again, under loading.
+   encodingBox.SelectedIndexChanged+=(s,e)=>{if(loading)return;try{ApplyText();encoding=encodingBox.SelectedIndex==1?Encoding.GetEncoding(1250,EncoderFallback.ExceptionFallback,DecoderFallback.ExceptionFallback):encodingBox.SelectedIndex==2?new UnicodeEncoding(false,false,true):encodingBox.SelectedIndex==3?new UnicodeEncoding(true,false,true):new UTF8Encoding(false,true);LoadText();}catch(Exception ex){loading=true;encodingBox.SelectedIndex=Array.IndexOf(new[]{65001,1250,1200,1201},encoding.CodePage);loading=false;MessageBox.Show(this,ex.Message,"Kódování");}};
    // Edits of the tab being left are committed first. If that or the new view fails, cancelling
    // keeps the tab and selectedTab consistent.
    tabs.Selecting+=(s,e)=>{try{if(selectedTab==0)ApplyHex();if(selectedTab==1)ApplyText();
@@ -79,10 +80,10 @@ namespace RecoverDesk {
   /// </summary>
   void LoadPage(){loading=true;int off=pageIndex*65536;hex.Text=MemoryTools.Hex(data,off,Math.Max(0,Math.Min(65536,data.Length-off)));dirtyHex=false;loading=false;UpdateInfo();}
   /// <summary>
-  /// Only the first 4 MB is decoded. A NUL character, invalid bytes or a larger buffer all make the
-  /// text read-only.
+  /// Only the first 4 MB is decoded; a character cut at that limit is left out. A NUL character,
+  /// invalid bytes or a larger buffer all make the text read-only.
   /// </summary>
-  void LoadText(){loading=true;try{try{string value=encoding.GetString(data,0,Math.Min(data.Length,4194304));bool binary=value.IndexOf('\0')>=0;text.ReadOnly=binary||data.Length>4194304;text.Text=binary?"Binární obsah obsahuje nulové znaky. Pro úpravu použijte HEX editor.":value;if(data.Length>4194304)text.Text="Náhled prvních 4 MB; soubor je pro textovou editaci příliš velký.\r\n"+text.Text;}
+  void LoadText(){loading=true;try{try{int count=Math.Min(data.Length,4194304);char[] chars=new char[encoding.GetMaxCharCount(count)];string value=new string(chars,0,encoding.GetDecoder().GetChars(data,0,count,chars,0,count==data.Length));bool binary=value.IndexOf('\0')>=0;text.ReadOnly=binary||data.Length>4194304;text.Text=binary?"Binární obsah obsahuje nulové znaky. Pro úpravu použijte HEX editor.":value;if(data.Length>4194304)text.Text="Náhled prvních 4 MB; soubor je pro textovou editaci příliš velký.\r\n"+text.Text;}
   catch(DecoderFallbackException){text.ReadOnly=true;text.Text="Obsah není platný pro zvolené kódování. Zvolte jiné kódování nebo HEX editor.";}}finally{dirtyText=false;loading=false;}}
   void LoadImage(){if(imageLoaded)return;if(!new[]{"png","jpg","gif","bmp"}.Contains(hit.Type))throw new IOException("Vizuální náhled je dostupný pro PNG, JPG, GIF a BMP. Pro ostatní typy použijte text nebo HEX.");
    // Image.FromStream needs its stream open for the image's lifetime, so both are kept and

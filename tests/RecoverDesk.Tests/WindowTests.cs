@@ -239,12 +239,15 @@ namespace RecoverDesk.Tests {
       var key = new Message(); Call(editor, "ProcessCmdKey", key, Keys.Control | Keys.S);
       log.Add(Field<Label>(editor, "info").Text);
      }
+     // Over 4 MB of UTF-8 whose 4 MB cut falls inside "č": the preview still shows.
+     var big = Enumerable.Repeat((byte)'a', 4194305).ToArray(); big[4194303] = 0xC4; big[4194304] = 0x8D;
+     using (var editor = new RamEditor(source, new Hit { Length = big.Length, Type = "txt", CachedBytes = big })) log.Add(Field<RichTextBox>(editor, "text").Text.Split('\r')[0]);
     }
    }, form => IsFileDialog(form) ? SaveAs(form, copy) : DialogResult.OK);
    Assert.Equal(new[] { "3 50 4B 03 04", "a.txt   (320 B), sub/b.txt   (5 B)", "CRC v pořádku · a.txt", "2 {Width=64, Height=48}",
     "4 / 2 Strana jedna", "Strana dva", "False " + Encoding.UTF8.GetString(Notes),
     "False " + Encoding.GetEncoding(1250).GetString(Notes), "False " + Encoding.Unicode.GetString(Notes), "False " + Encoding.BigEndianUnicode.GetString(Notes),
-    "Zdroj se nemění · " + Notes.Length + " bajtů · HEX offset stránky 0x0 · Změněná kopie v RAM", "True Obsah není platný pro zvolené kódování. Zvolte jiné kódování nebo HEX editor.", "Zdroj se nemění · " + Notes.Length + " bajtů · HEX offset stránky 0x0 · Pouze v paměti" }, log);
+    "Zdroj se nemění · " + Notes.Length + " bajtů · HEX offset stránky 0x0 · Změněná kopie v RAM", "True Obsah není platný pro zvolené kódování. Zvolte jiné kódování nebo HEX editor.", "Zdroj se nemění · " + Notes.Length + " bajtů · HEX offset stránky 0x0 · Pouze v paměti", "Náhled prvních 4 MB; soubor je pro textovou editaci příliš velký." }, log);
    Assert.Equal(new[] { "Ověření: Ověřeno 2 ZIP položek včetně CRC.", "Save As: DialogForm", "Editor: Kopie byla uložena. Zdroj se nezměnil." }, modal);
    var expected = (byte[])Notes.Clone(); expected[0] = 0x70;
    Assert.Equal(expected, File.ReadAllBytes(copy));
