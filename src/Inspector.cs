@@ -262,7 +262,7 @@ namespace RecoverDesk
             using (var sha = System.Security.Cryptography.SHA256.Create())
             {
                 // For sources under 64 KiB, the first and last blocks are both the whole source.
-                int block = (int)Math.Min(65536, s.Length);
+                int block = (int)Math.Min(PageSize, s.Length);
                 var first = IdentityBytes(s, 0, block);
                 var last = IdentityBytes(s, Math.Max(0, s.Length - block), block);
                 var len = BitConverter.GetBytes(s.Length);

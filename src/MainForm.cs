@@ -300,7 +300,7 @@ async void Scan(bool resume = false) {
         if (resume && (source == null || scanPosition >= source.Length)) throw new IOException("Není k dispozici rozpracovaný sken.");
         // The hit limit follows the policy but is always clamped to 10,000–500,000. For example,
         // MaxHits 2,000,000 becomes 500,000.
-        Engine.Limit = Math.Max(10000, Math.Min(500000, policy.MaxHits));
+        Engine.Limit = Math.Max(10000, Math.Min(Engine.MaxLimit, policy.MaxHits));
         // With a full list, the only way to continue is to narrow the type filter. Hits outside it
         // are dropped, and the scan goes on keeping only the chosen types.
         if (resume && hits.Count >= Engine.Limit) {
@@ -308,7 +308,7 @@ async void Scan(bool resume = false) {
             // Narrowing does not help if the filter accepts everything, or if the chosen types
             // alone already fill the limit.
             if (visible.All || matching >= Engine.Limit) throw new IOException("Seznam je plný (" + Engine.Limit.ToString("N0") + " nálezů). Zvyšte limit v Nastavení (nejvýše "
-                + 500000.ToString("N0") + "), nebo v poli typů zvolte jen přípony, které potřebujete, "
+                + Engine.MaxLimit.ToString("N0") + "), nebo v poli typů zvolte jen přípony, které potřebujete, "
                 + "a znovu zvolte Pokračovat. Nálezy mimo výběr se ze seznamu odeberou a sken naváže tam, kde skončil.");
             if (MessageBox.Show(this, "Ze seznamu se odebere " + (hits.Count - matching)
                 + " nálezů mimo zvolené typy a sken bude pokračovat jen pro tyto typy.\n\nPokračovat?", "Limit nálezů", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return;

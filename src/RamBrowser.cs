@@ -14,10 +14,10 @@ public sealed class RamBrowser:Form{
   Controls.Add(new Label{Dock=DockStyle.Top,Height=52,Padding=new Padding(12),Text="Tyto celé soubory již byly přečtené do paměti. Náhled a obnova nečtou původní médium. Při ukončení programu se RAM uvolní."});FormClosing+=(s,e)=>{if(working){e.Cancel=true;cancel.Cancel();}};
  }
  /// <summary>
- /// 67108864 is 64 MiB. Above it, PDFs open in PdfPanel and other files in PagedHex, and RamEditor
+ /// RamLimit is 64 MiB. Above it, PDFs open in PdfPanel and other files in PagedHex, and RamEditor
  /// gets only the smaller files. Nothing opens while a restore is running.
  /// </summary>
- void Edit(){if(working||grid.SelectedRows.Count!=1)return;Hit h=(Hit)grid.SelectedRows[0].Tag;try{if(h.Type=="pdf"&&h.Length>67108864L){using(Form f=new Form{Text="PDF z RAM",Width=1000,Height=750}){Theme.Apply(f);PdfPanel p=new PdfPanel();f.Controls.Add(p);p.LoadSource(source,h);f.ShowDialog(this);}}else if(h.Length>67108864L){using(PagedHex p=new PagedHex(source,h))p.ShowDialog(this);}else using(RamEditor ed=new RamEditor(source,h))ed.ShowDialog(this);}catch(Exception ex){MessageBox.Show(this,ex.Message,"RAM");}}
+ void Edit(){if(working||grid.SelectedRows.Count!=1)return;Hit h=(Hit)grid.SelectedRows[0].Tag;try{if(h.Type=="pdf"&&h.Length>MemoryTools.RamLimit){using(Form f=new Form{Text="PDF z RAM",Width=1000,Height=750}){Theme.Apply(f);PdfPanel p=new PdfPanel();f.Controls.Add(p);p.LoadSource(source,h);f.ShowDialog(this);}}else if(h.Length>MemoryTools.RamLimit){using(PagedHex p=new PagedHex(source,h))p.ShowDialog(this);}else using(RamEditor ed=new RamEditor(source,h))ed.ShowDialog(this);}catch(Exception ex){MessageBox.Show(this,ex.Message,"RAM");}}
  /// <summary>
  /// Runs the chosen files on a worker task and blocks a second run through the working flag. A
  /// failed file is noted in errors and the loop goes on. A cancel is rethrown so it stops the whole

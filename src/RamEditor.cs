@@ -98,7 +98,7 @@ namespace RecoverDesk {
   void ValidateContent(){
    if(selectedTab==0)ApplyHex();if(selectedTab==1)ApplyText();
    if(new[]{"png","jpg","gif","bmp"}.Contains(hit.Type)){LoadImage();MessageBox.Show(this,"Obrázek lze načíst: "+image.Width+" × "+image.Height+". To nezaručuje úplnost všech obrazových dat.","Ověření");}
-   else if(new[]{"zip","docx","xlsx","pptx"}.Contains(hit.Type)){LoadZip();int count=0;long total=0;foreach(var item in zipItems){if(item.Size>8388608||total+(long)item.Size>67108864)throw new IOException("Ověřeno "+count+" položek; další přesahují paměťový limit kontroly.");MemoryTools.Unpack(data,item,8388608);total+=item.Size;count++;}MessageBox.Show(this,"Ověřeno "+count+" ZIP položek včetně CRC.","Ověření");}
+   else if(new[]{"zip","docx","xlsx","pptx"}.Contains(hit.Type)){LoadZip();int count=0;long total=0;foreach(var item in zipItems){if(item.Size>8388608||total+(long)item.Size>MemoryTools.RamLimit)throw new IOException("Ověřeno "+count+" položek; další přesahují paměťový limit kontroly.");MemoryTools.Unpack(data,item,8388608);total+=item.Size;count++;}MessageBox.Show(this,"Ověřeno "+count+" ZIP položek včetně CRC.","Ověření");}
    else if(hit.Type=="pdf"){LoadPdf();MessageBox.Show(this,"PDF lze načíst a zobrazit. Pro ověření více stránek použijte detailní režim.","PDF");}
    else MessageBox.Show(this,"Pro tento typ není úplný validátor obsahu. Dostupný je textový a HEX editor.","Ověření");
   }

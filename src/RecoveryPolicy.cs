@@ -18,7 +18,7 @@ namespace RecoverDesk {
    int ram,max;
    // Out-of-range values are clamped, while missing or invalid ones take defaults. For example,
    // ramMB="4096" becomes 2048 and maxHits="abc" becomes 100000.
-   return new RecoveryPolicy{MaxHits=int.TryParse(root.GetAttribute("maxHits"),out max)?Math.Max(10000,Math.Min(500000,max)):100000,VerifyCopies=Bool(root,"verifyCopies",true),Names=Bool(root,"names",true),Merge=Bool(root,"merge",true),FreeOnly=Bool(root,"freeOnly",false),ImageFirst=Bool(root,"imageFirst",false),RamMB=int.TryParse(root.GetAttribute("ramMB"),out ram)?Math.Max(16,Math.Min(2048,ram)):128};
+   return new RecoveryPolicy{MaxHits=int.TryParse(root.GetAttribute("maxHits"),out max)?Math.Max(10000,Math.Min(Engine.MaxLimit,max)):100000,VerifyCopies=Bool(root,"verifyCopies",true),Names=Bool(root,"names",true),Merge=Bool(root,"merge",true),FreeOnly=Bool(root,"freeOnly",false),ImageFirst=Bool(root,"imageFirst",false),RamMB=int.TryParse(root.GetAttribute("ramMB"),out ram)?Math.Max(16,Math.Min(2048,ram)):128};
   }
   /// <summary>
   /// bool.ToString writes "True"/"False", which bool.TryParse in Read accepts.

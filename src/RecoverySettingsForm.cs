@@ -37,7 +37,7 @@ namespace RecoverDesk
             int used = (int)Math.Min(2048, (ramUsed + 1048575) / 1048576), least = Math.Max(16, used);
             var ram = row("Paměť pro uchované soubory (MB)", new NumericUpDown { Minimum = least, Maximum = 2048, Value = Math.Max(least, Math.Min(2048, edit.RamMB)) });
             layout.Controls.Add(new Label { Text = "Nyní v RAM: " + used + " MB, nejméně lze nastavit " + least + " MB.", AutoSize = true, ForeColor = Theme.Muted });
-            var hits = row("Limit nálezů", new NumericUpDown { Minimum = 10000, Maximum = 500000, Increment = 10000, ThousandsSeparator = true, Value = Math.Max(10000, Math.Min(500000, edit.MaxHits)) });
+            var hits = row("Limit nálezů", new NumericUpDown { Minimum = 10000, Maximum = Engine.MaxLimit, Increment = 10000, ThousandsSeparator = true, Value = Math.Max(10000, Math.Min(Engine.MaxLimit, edit.MaxHits)) });
             // Anchored right, the buttons line up with the widest row of the top-down flow.
             var buttons = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Anchor = AnchorStyles.Right, Margin = new Padding(0, 14, 0, 0) };
             Button ok = Theme.Button("OK", delegate {

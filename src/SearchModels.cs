@@ -119,7 +119,7 @@ namespace RecoverDesk
                 else if (hit.Inline == null && hit.Offset > s.Length - hit.Length) throw new IOException("Neplatný rozsah.");
                 s.Hits.Add(hit);
                 // Checked after adding, so the 500,001st hit throws.
-                if (s.Hits.Count > 500000) throw new IOException("Příliš mnoho nálezů.");
+                if (s.Hits.Count > Engine.MaxLimit) throw new IOException("Příliš mnoho nálezů.");
             }
             return s;
         }

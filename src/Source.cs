@@ -111,9 +111,8 @@ public sealed class Source : IDisposable
         using (SafeFileHandle h=CreateFile(volume,0,FileShareRead|FileShareWrite,IntPtr.Zero,OpenExisting,0,IntPtr.Zero))
         {
             if (h.IsInvalid) throw new IOException("Nelze ověřit fyzický disk cíle/zdroje.");
-            const uint VolumeDiskExtentsControl=0x00560000;
             byte[] data=new byte[4096]; uint returned;
-            if (!DeviceIoControl(h,VolumeDiskExtentsControl,IntPtr.Zero,0,data,(uint)data.Length,out returned,IntPtr.Zero))
+            if (!DeviceIoControl(h,DiskExtentsControl,IntPtr.Zero,0,data,(uint)data.Length,out returned,IntPtr.Zero))
                 throw new IOException("Nelze určit fyzický disk. Použijte jiný místní disk nebo obraz disku.");
             int count=BitConverter.ToInt32(data,0);
             if (count<1 || count>100 || 8+24*count>returned) throw new IOException("Neplatná mapa diskových oddílů.");
