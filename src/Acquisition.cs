@@ -123,7 +123,7 @@ namespace RecoverDesk
                 return false;
             // With a fingerprint, the content decides. Without one, a match needs a verified
             // device identity.
-            return fingerprint != null ? MemoryTools.Fingerprint2(candidate) == fingerprint
+            return fingerprint != null ? MemoryTools.SampledFingerprint(candidate) == fingerprint
                 : original.DeviceIdentity != "UNVERIFIED";
         }
     }
@@ -293,7 +293,7 @@ namespace RecoverDesk
             text.Visible = false;
             SetRows(new List<KeyValuePair<string, string>>());
         }
-        private static string Size(long n)
+        private static string FormatSize(long n)
         {
             // Uses binary units. Example: 1536 gives 1.5 KB, with the current culture's decimal
             // separator.
@@ -308,7 +308,7 @@ namespace RecoverDesk
             result.Title = "Náhled: " + (hit.Name ?? "soubor ." + hit.Type);
             result.Add("Typ", (hit.Type ?? "").ToUpperInvariant() + " (" +
                 Kinds.Names[Kinds.Of(hit)].ToLowerInvariant() + ")");
-            result.Add("Velikost", Size(hit.Length));
+            result.Add("Velikost", FormatSize(hit.Length));
             if (hit.ModifiedUtc != DateTime.MinValue) result.Add("Změněno",
                 hit.ModifiedUtc.ToLocalTime().ToString("d. M. yyyy H:mm"));
             result.Add("Pozice", "0x" + hit.Offset.ToString("X"));

@@ -240,7 +240,7 @@ namespace RecoverDesk
                 return BitConverter.ToString(sha.Hash).Replace("-", "");
             }
         }
-        public static string Fingerprint2(Source s)
+        public static string SampledFingerprint(Source s)
         {
             using (var sha = System.Security.Cryptography.SHA256.Create()) {
                 for (int i = 0; i < 16; i++) {

@@ -569,7 +569,7 @@ void LoadSession() {
                 }
                 // The fingerprint is taken before the current source is disposed, so a read error
                 // leaves the current source in use.
-                expectedSourceFingerprint = MemoryTools.Fingerprint2(loaded);
+                expectedSourceFingerprint = MemoryTools.SampledFingerprint(loaded);
                 if (source != null) source.Dispose(); source = loaded;
                 // loaded is cleared once source owns it, so the catch below cannot dispose the
                 // source now in use.
@@ -860,7 +860,7 @@ async Task<Tuple<Source, string>> PrepareSource(string path, bool raw, Cancellat
             string witness = null;
             // A disconnect aborts opening. Other read errors while sampling only leave the witness
             // null and are noted in the diagnostics.
-            try { witness = MemoryTools.Fingerprint2(created); }
+            try { witness = MemoryTools.SampledFingerprint(created); }
             catch (SourceDisconnectedException) { throw; }
             catch (IOException ex) { created.Diagnostics.Add("Ověřovací vzorky nelze přečíst: " + ex.Message); }
             token.ThrowIfCancellationRequested();

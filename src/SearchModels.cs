@@ -52,7 +52,7 @@ namespace RecoverDesk
                 writer.WriteAttributeString("position", position.ToString());
                 writer.WriteAttributeString("stamp", source.Stamp.Ticks.ToString());
                 writer.WriteAttributeString("fingerprint", MemoryTools.Fingerprint(source));
-                writer.WriteAttributeString("sampledIdentity", MemoryTools.Fingerprint2(source));
+                writer.WriteAttributeString("sampledIdentity", MemoryTools.SampledFingerprint(source));
                 writer.WriteAttributeString("deviceIdentity", source.DeviceIdentity);
                 writer.WriteAttributeString("types", string.Join(",", types));
                 foreach (var h in hits)
@@ -135,7 +135,7 @@ namespace RecoverDesk
                 // Each identity check is skipped when the saved value is empty, and the device
                 // check is also skipped for "UNVERIFIED". The timestamp is not compared for a
                 // relocated image, which is matched by its content samples instead.
-                if (!Raw && !string.IsNullOrEmpty(SidecarSignature) && source.SidecarSignature != SidecarSignature || Raw && !string.IsNullOrEmpty(DeviceIdentity) && DeviceIdentity != "UNVERIFIED" && source.DeviceIdentity != DeviceIdentity || source.Length != Length || !Raw && !relocated && source.Stamp.Ticks != Stamp || MemoryTools.Fingerprint(source) != Fingerprint || !string.IsNullOrEmpty(SampledIdentity) && MemoryTools.Fingerprint2(source) != SampledIdentity)
+                if (!Raw && !string.IsNullOrEmpty(SidecarSignature) && source.SidecarSignature != SidecarSignature || Raw && !string.IsNullOrEmpty(DeviceIdentity) && DeviceIdentity != "UNVERIFIED" && source.DeviceIdentity != DeviceIdentity || source.Length != Length || !Raw && !relocated && source.Stamp.Ticks != Stamp || MemoryTools.Fingerprint(source) != Fingerprint || !string.IsNullOrEmpty(SampledIdentity) && MemoryTools.SampledFingerprint(source) != SampledIdentity)
                     throw new IOException("Zdroj neodpovídá uložené relaci. Otevřete původní zdroj nebo spusťte nový sken.");
                 // Path and stamp are adopted only after every check above has passed.
                 if (relocated) { PathName = path; Stamp = source.Stamp.Ticks; }

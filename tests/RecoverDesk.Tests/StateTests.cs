@@ -61,7 +61,7 @@ namespace RecoverDesk.Tests {
    Assert.Throws<IOException>(() => s.OpenAt(other, true));
    using (var source = s.OpenAt(moved, true)) {
     Assert.Equal(moved, s.PathName);
-    Assert.Equal(MemoryTools.Fingerprint2(source), source.Witness);
+    Assert.Equal(MemoryTools.SampledFingerprint(source), source.Witness);
     Assert.Equal(Png(1), Content(source, h));
     var resumed = Scan(source, s.Position, s.Hits);
     Assert.Equal(new[] { 0x200000L }, resumed.Select(x => x.Offset));
@@ -112,7 +112,7 @@ namespace RecoverDesk.Tests {
    Directory.CreateDirectory(target);
    string image;
    using (var source = new Source(img, false)) {
-    source.Witness = MemoryTools.Fingerprint2(source);
+    source.Witness = MemoryTools.SampledFingerprint(source);
     var cancel = new CancellationTokenSource();
     Assert.ThrowsAny<OperationCanceledException>(() => ImageWorkflow.Create(source, target, cancel.Token, (p, t, b) => { if (p >= MiB) cancel.Cancel(); }));
     image = Assert.Single(Directory.GetFiles(target, "*.img"));
