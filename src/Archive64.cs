@@ -175,8 +175,8 @@ namespace RecoverDesk
               if (end < index.From + 76) continue;
               var z = s.Bytes(end - 20, 20);
               if (BitConverter.ToUInt32(z, 0) != 0x07064b50) continue;
-              long zip64End = end - 20 - 56, at = zip64End;
-              var f64 = s.Bytes(at, 56);
+              long zip64End = end - 20 - 56;
+              var f64 = s.Bytes(zip64End, 56);
               // Only 44-byte ZIP64 records are accepted here, because the record's position is
               // computed as exactly 76 bytes before the end record.
               if (BitConverter.ToUInt32(f64, 0) != 0x06064b50 || U64(f64, 4) != 44) continue;

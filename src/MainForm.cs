@@ -135,7 +135,7 @@ public MainForm(ScanSetup configuration) {
                 : "Prohledáno " + FormatBytes(position)
                 + " / " + FormatBytes(source.Length) + " · I/O " + FormatBytes(Interlocked.Read(ref source.BytesRead))) + " · Nalezeno " + hits.Count + " · Zobrazeno " + grid.Rows.Count
                 + (scanMode == 0 ? " · " + metadataStatus : "");
-            var elapsedTimer = scanClock.Elapsed; var seconds = elapsedTimer.TotalSeconds;
+            var seconds = scanClock.Elapsed.TotalSeconds;
             // Hours are counted past a day, so 26 hours show as 26:00:00.
             Func<TimeSpan, string> clock = t => ((long)t.TotalHours).ToString("00") + t.ToString(@"\:mm\:ss");
             // Example: 100 GB left at 50 MB/s gives 2048 s, shown as 00:34:08. The estimate is
@@ -540,7 +540,7 @@ void SaveSession() {
     try { SyncFilter(); } catch (Exception ex) { MessageBox.Show(this, ex.Message, "Filtr"); return; }
     using (var sfd = new SaveFileDialog { FileName = "sken.rds", Filter = "Relace RecoverDesk|*.rds" })
         if (sfd.ShowDialog(this) == DialogResult.OK) try {
-            long position = scanPosition; Session.Save(source, sfd.FileName, position, scanTypes, hits, scanMode, displayFilter, scanPolicy);
+            Session.Save(source, sfd.FileName, scanPosition, scanTypes, hits, scanMode, displayFilter, scanPolicy);
             status.Text = "Relace uložena včetně " + hits.Count + " nálezů.";
         } catch(Exception ex){MessageBox.Show(this,ex.Message,"Uložení relace");}
 }

@@ -471,7 +471,7 @@ namespace RecoverDesk
             y += Theme.S(24);
             var palette = new[] { Theme.Blue, Color.FromArgb(22, 163, 74), Color.FromArgb(217, 119, 6), Color.FromArgb(124, 58, 237), Color.FromArgb(8, 145, 178), Color.FromArgb(190, 24, 93) };
             using (var track = new SolidBrush(Theme.Line)) g.FillRectangle(track, x, y, width, barHeight);
-            int minWidth = Theme.S(6), count = 0, colour = 0;
+            int minWidth = Theme.S(6), colour = 0;
             var legend = new List<KeyValuePair<Color, string>>();
             foreach (var part in detailParts)
             {
@@ -497,7 +497,6 @@ namespace RecoverDesk
                     TextRenderer.DrawText(g, part.Label, Theme.Font(8.5F, true), new Rectangle(left, y, barWidth, barHeight), Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                 }
                 legend.Add(new KeyValuePair<Color, string>(block, (labeled ? part.Label : (part.Kind ?? "bez písmene")) + "  " + ShortSize(part.Size) + (part.Offset == detailChosen ? "  ← zvoleno" : "")));
-                count++;
             }
             y += barHeight + Theme.S(10);
             // At most eight legend rows are drawn, followed by a count of the rest.
