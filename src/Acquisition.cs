@@ -333,17 +333,17 @@ namespace RecoverDesk
                 {
                     byte[] bytes = MemoryTools.Load(source, hit);
                     using (MemoryStream input = new MemoryStream(bytes))
-                        using (Image source2 = Image.FromStream(input))
+                        using (Image decoded = Image.FromStream(input))
                         {
                             // The pixel count is capped too, since a small compressed file can
                             // decode to a huge bitmap. 4096 × 4096 is the largest square allowed.
-                            if ((long)source2.Width * source2.Height > 16777216)
+                            if ((long)decoded.Width * decoded.Height > 16777216)
                                 throw new IOException("Rozměry nad limitem rychlého náhledu.");
                             // The copy no longer depends on the MemoryStream, which closes when
                             // this block ends.
-                            result.Picture = new System.Drawing.Bitmap(source2);
+                            result.Picture = new System.Drawing.Bitmap(decoded);
                             result.Details.Insert(2, new KeyValuePair<string, string>("Rozměry",
-                                source2.Width + " × " + source2.Height));
+                                decoded.Width + " × " + decoded.Height));
                         }
                     result.Confirmed = true;
                     return result;
@@ -467,7 +467,7 @@ namespace RecoverDesk
         }
         public static List<Extent> Missing(string path, long length)
         {
-            List<Extent> result = new List<Extent>();
+            List<Extent> readRanges = new List<Extent>();
             Dictionary<long, int> bad = new Dictionary<long, int>();
             SortedSet<long> badOffsets = new SortedSet<long>();
             using (StreamReader reader = new StreamReader(path))
@@ -502,7 +502,7 @@ namespace RecoverDesk
                             // mark whose offset falls inside it, since the read succeeded after
                             // that failure.
                             int blockLength = (int)Math.Min(1048576L, length - offset);
-                            Add(result, offset, blockLength);
+                            Add(readRanges, offset, blockLength);
                             foreach (long marked in badOffsets.GetViewBetween(offset,
                                 offset + blockLength - 1).ToArray())
                             {
@@ -510,23 +510,23 @@ namespace RecoverDesk
                                 badOffsets.Remove(marked);
                             }
                         }
-                        else if (part[0] == "SECTOR") { Add(result, offset, Math.Min(requested, length - offset)); bad.Remove(offset); badOffsets.Remove(offset); }
+                        else if (part[0] == "SECTOR") { Add(readRanges, offset, Math.Min(requested, length - offset)); bad.Remove(offset); badOffsets.Remove(offset); }
                         else if (part[0] == "BAD") { bad[offset] = (int)Math.Min(requested, length - offset); badOffsets.Add(offset); }
                     }
                 }
             }
-            List<Extent> recovered = new List<Extent>();
+            List<Extent> unread = new List<Extent>();
             long cursor = 0;
-            foreach (Extent range in Merge(result))
+            foreach (Extent range in Merge(readRanges))
             {
-                if (range.Offset > cursor) recovered.Add(new Extent { Offset = cursor, Length = range.Offset - cursor });
+                if (range.Offset > cursor) unread.Add(new Extent { Offset = cursor, Length = range.Offset - cursor });
                 cursor = Math.Max(cursor, range.Offset + range.Length);
             }
-            if (cursor < length) recovered.Add(new Extent { Offset = cursor, Length = length - cursor });
+            if (cursor < length) unread.Add(new Extent { Offset = cursor, Length = length - cursor });
             // The result is every range never read plus every range still marked bad, merged.
             // Example: a 3 MiB image with BLOCK 0 and BLOCK 2097152 yields one missing range at
             // 1048576 of 1048576 bytes.
-            return Merge(recovered.Concat(bad.Select(delegate(KeyValuePair<long, int> pair)
+            return Merge(unread.Concat(bad.Select(delegate(KeyValuePair<long, int> pair)
                 { return new Extent { Offset = pair.Key, Length = pair.Value }; })));
         }
     }

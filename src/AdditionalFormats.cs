@@ -28,18 +28,18 @@ namespace RecoverDesk {
    byte[] h=s.Bytes(at,512);
    // Only sector shifts 9 and 12 are accepted, giving 512- or 4096-byte sectors.
    int order=BitConverter.ToUInt16(h,30); if((order!=9&&order!=12)||BitConverter.ToUInt16(h,28)!=0xFFFE)return 0;
-   int sector=1<<order; uint first=BitConverter.ToUInt32(h,44); uint miniFirst=BitConverter.ToUInt32(h,48);
+   int sector=1<<order; uint fatSectors=BitConverter.ToUInt32(h,44); uint directoryStart=BitConverter.ToUInt32(h,48);
    // The header holds at most 109 FAT sector numbers from offset 76: 76+4*109 = 512, exactly the
    // header read above.
-   if(first<1||first>109)return 0;
+   if(fatSectors<1||fatSectors>109)return 0;
    List<uint> fat=new List<uint>(); long end=0;
    // Sector r lies at (r+1)*sector because the header fills the first sector slot; every FAT
    // sector must lie wholly inside the source.
-   for(int i=0;i<first;i++){token.ThrowIfCancellationRequested(); uint r=BitConverter.ToUInt32(h,76+4*i); long o=at+(r+1L)*sector;if(o<at||o>s.Length-sector)return 0; end=Math.Max(end,r+1L); byte[] fs=s.Bytes(o,sector); for(int j=0;j<fs.Length;j+=4)fat.Add(BitConverter.ToUInt32(fs,j));}
+   for(int i=0;i<fatSectors;i++){token.ThrowIfCancellationRequested(); uint r=BitConverter.ToUInt32(h,76+4*i); long o=at+(r+1L)*sector;if(o<at||o>s.Length-sector)return 0; end=Math.Max(end,r+1L); byte[] fs=s.Bytes(o,sector); for(int j=0;j<fs.Length;j+=4)fat.Add(BitConverter.ToUInt32(fs,j));}
    // The highest FAT entry not equal to 0xFFFFFFFF is taken as the last sector the file uses.
    for(int i=0;i<fat.Count;i++) if(fat[i]!=0xFFFFFFFF) end=Math.Max(end,i+1L);
-   HashSet<uint> seen=new HashSet<uint>(); uint c=miniFirst;
-   // Follows the chain from miniFirst through the FAT; the seen set stops cycles, and values from
+   HashSet<uint> seen=new HashSet<uint>(); uint c=directoryStart;
+   // Follows the chain from directoryStart through the FAT; the seen set stops cycles, and values from
    // 0xFFFFFFFA up end the chain.
    while(c<0xFFFFFFFA&&seen.Add(c)){
     token.ThrowIfCancellationRequested();
@@ -83,15 +83,15 @@ namespace RecoverDesk {
     for(int i=0;i<n;i++){
      // An unknown field kind gives tsize 0 and rejects the whole candidate.
      int p=i*12;ushort tag=u16(entries,p),kind=u16(entries,p+2);uint count=u32(entries,p+4);int tsize=(kind==1||kind==2||kind==6||kind==7)?1:(kind==3||kind==8)?2:(kind==4||kind==9||kind==11)?4:(kind==5||kind==10||kind==12)?8:0;
-     if(tsize==0||count>1000000)return 0;long value=tsize*(long)count;uint vo=u32(entries,p+8);
+     if(tsize==0||count>1000000)return 0;long valueSize=tsize*(long)count;uint vo=u32(entries,p+8);
      // Values over 4 bytes are stored out of line at vo and must fit in the source; smaller ones
      // sit in the entry itself.
-     if(value>4){if(at+vo>s.Length-value)return 0;end=Math.Max(end,vo+value);}
+     if(valueSize>4){if(at+vo>s.Length-valueSize)return 0;end=Math.Max(end,vo+valueSize);}
      if(tag==50706)type="dng";
      // Tags 273/324 and 279/325 are paired as offsets and counts; the other listed tags are queued
      // as further directory offsets.
      if((tag==273||tag==324||tag==279||tag==325||tag==330||tag==34665||tag==34853)&&(kind==3||kind==4)){
-      byte[] raw=value<=4?entries.Skip(p+8).Take(4).ToArray():s.Bytes(at+vo,(int)value);
+      byte[] raw=valueSize<=4?entries.Skip(p+8).Take(4).ToArray():s.Bytes(at+vo,(int)valueSize);
       uint[] list=new uint[(int)count];
       for(int k=0;k<count;k++)list[k]=kind==3?u16(raw,k*2):u32(raw,k*4);
       if(tag==273||tag==324)strips=list;else if(tag==279||tag==325)counts=list;

@@ -67,7 +67,7 @@ namespace RecoverDesk
       long p = at + start;
       bool ok = true;
       string found = null;
-      bool signed = false;
+      bool hasMacros = false;
       for (long i = 0; i < count; i++) {
         token.ThrowIfCancellationRequested();
         if (p > end - 46) { ok = false; break; }
@@ -78,18 +78,18 @@ namespace RecoverDesk
         if (p + 46 + name + extra + comment > end) { ok = false; break; }
         long compressed = BitConverter.ToUInt32(h, 20), uncompressed = BitConverter.ToUInt32(h, 24);
         long local = BitConverter.ToUInt32(h, 42);
-        var ex = s.Bytes(p + 46 + name, extra);
+        var extraBytes = s.Bytes(p + 46 + name, extra);
         int q = 0;
-        while (q + 4 <= ex.Length) {
-          int id = BitConverter.ToUInt16(ex, q), len = BitConverter.ToUInt16(ex, q + 2);
+        while (q + 4 <= extraBytes.Length) {
+          int id = BitConverter.ToUInt16(extraBytes, q), len = BitConverter.ToUInt16(extraBytes, q + 2);
           q += 4;
-          if (q + len > ex.Length) { ok = false; break; }
+          if (q + len > extraBytes.Length) { ok = false; break; }
           // The 0x0001 extra field holds only the fields that are saturated in the fixed header,
           // in the order uncompressed, compressed, local offset. Each value read must fit inside
           // this field's len.
-          if (id == 0x0001) { int r = q; if (uncompressed == 0xffffffff) { if (r + 8 > q + len) { ok = false; break; } uncompressed = U64(ex, r); r += 8; }
-            if (compressed == 0xffffffff) { if (r + 8 > q + len) { ok = false; break; } compressed = U64(ex, r); r += 8; }
-            if (local == 0xffffffff) { if (r + 8 > q + len) { ok = false; break; } local = U64(ex, r); }
+          if (id == 0x0001) { int r = q; if (uncompressed == 0xffffffff) { if (r + 8 > q + len) { ok = false; break; } uncompressed = U64(extraBytes, r); r += 8; }
+            if (compressed == 0xffffffff) { if (r + 8 > q + len) { ok = false; break; } compressed = U64(extraBytes, r); r += 8; }
+            if (local == 0xffffffff) { if (r + 8 > q + len) { ok = false; break; } local = U64(extraBytes, r); }
           }
           q += len;
         }
@@ -104,12 +104,12 @@ namespace RecoverDesk
         if (fileName.StartsWith("word/")) found = "doc";
         else if (fileName.StartsWith("xl/")) found = "xls";
         else if (fileName.StartsWith("ppt/")) found = "ppt";
-        signed |= fileName.EndsWith("vbaProject.bin", StringComparison.OrdinalIgnoreCase);
+        hasMacros |= fileName.EndsWith("vbaProject.bin", StringComparison.OrdinalIgnoreCase);
         p += 46 + name + extra + comment;
       }
       // Bytes between the last entry and the end record are rejected.
       if (!ok || p != end) return 0;
-      type = found == null ? "zip" : found + (signed ? "m" : "x");
+      type = found == null ? "zip" : found + (hasMacros ? "m" : "x");
       return coveredEnd - at;
     }
     // Přeskakuje místní hlavičky a centrální adresář; vrací polohu koncového záznamu,
@@ -168,8 +168,8 @@ namespace RecoverDesk
           try {
             var f = s.Bytes(end, 22);
             if (BitConverter.ToUInt16(f, 4) != 0 || BitConverter.ToUInt16(f, 6) != 0) continue;
-            long size2 = BitConverter.ToUInt32(f, 12), start = BitConverter.ToUInt32(f, 16), record = end;
-            if (BitConverter.ToUInt16(f, 10) == 0xffff || size2 == 0xffffffff || start == 0xffffffff) {
+            long directorySize = BitConverter.ToUInt32(f, 12), start = BitConverter.ToUInt32(f, 16), record = end;
+            if (BitConverter.ToUInt16(f, 10) == 0xffff || directorySize == 0xffffffff || start == 0xffffffff) {
               // There must be room for the 20-byte locator and the 56-byte ZIP64 record at or
               // after From.
               if (end < index.From + 76) continue;
@@ -180,12 +180,12 @@ namespace RecoverDesk
               // Only 44-byte ZIP64 records are accepted here, because the record's position is
               // computed as exactly 76 bytes before the end record.
               if (BitConverter.ToUInt32(f64, 0) != 0x06064b50 || U64(f64, 4) != 44) continue;
-              size2 = U64(f64, 40); start = U64(f64, 48); record = zip64End;
+              directorySize = U64(f64, 40); start = U64(f64, 48); record = zip64End;
             }
             // The archive start is derived backwards, e.g. record 5000, directory size 800 and
             // offset 4000 give a = 200.
-            long a = record - size2 - start;
-            if (size2 >= 0 && start >= 0 && a >= index.From && a < record) Note(index, a, end);
+            long a = record - directorySize - start;
+            if (directorySize >= 0 && start >= 0 && a >= index.From && a < record) Note(index, a, end);
           } catch (System.IO.IOException ex) { if (ex is SourceDisconnectedException) throw; }
         }
         p += n - 3; index.To = p;
@@ -213,8 +213,8 @@ namespace RecoverDesk
         return Check(s, at, at + 12 + size + 20, limit, token, out type);
       }
       if (sig != 0x04034b50) return 0;
-      long cd = Walk(s, at, limit, token);
-      if (cd > 0) return Check(s, at, cd, limit, token, out type);
+      long endRecord = Walk(s, at, limit, token);
+      if (endRecord > 0) return Check(s, at, endRecord, limit, token, out type);
       var index = indexes.GetOrCreateValue(s);
       // The index is shared by every caller that uses the same source.
       lock (index) {

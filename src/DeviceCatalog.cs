@@ -151,8 +151,8 @@ namespace RecoverDesk {
     try {
      using (var searcher = new ManagementObjectSearcher("SELECT DiskIndex,StartingOffset,Size,Type FROM Win32_DiskPartition"))
      using (var collection = Get(searcher)) foreach (ManagementObject partition in collection) using (partition) {
-      int number = Convert.ToInt32(partition["DiskIndex"]);
-      var disk = result.FirstOrDefault(candidate => candidate.Group == 1 && candidate.Disk == number);
+      int diskIndex = Convert.ToInt32(partition["DiskIndex"]);
+      var disk = result.FirstOrDefault(candidate => candidate.Group == 1 && candidate.Disk == diskIndex);
       // Partitions are added after deduplication so they attach to the surviving disk objects.
       if (disk != null) disk.Parts.Add(new PartInfo { Offset = Convert.ToInt64(partition["StartingOffset"] ?? 0L), Size = Convert.ToInt64(partition["Size"] ?? 0L), Kind = PartKind(Convert.ToString(partition["Type"])) });
      }

@@ -65,20 +65,20 @@ int skipped=0; long unsynced=0; var pending=new List<string>(); var clock=System
             // rethrowing. An I/O error from that flush is swallowed so the original exception
             // surfaces.
             try {
-            for (long disk = 0; disk < input.Length; disk += buffer.Length)
+            for (long blockOffset = 0; blockOffset < input.Length; blockOffset += buffer.Length)
                 {
                     token.ThrowIfCancellationRequested();
-                    int chunk = (int)Math.Min(buffer.Length, input.Length - disk);
-                    if (blocks.Contains(disk)) { progress(disk + chunk, input.Length, skipped); continue; }
+                    int chunk = (int)Math.Min(buffer.Length, input.Length - blockOffset);
+                    if (blocks.Contains(blockOffset)) { progress(blockOffset + chunk, input.Length, skipped); continue; }
                     bool ok = false;
                     // A short read counts as failure. A disconnect aborts the whole run, while
                     // other I/O errors fall back to per-sector reads.
-                    try { ok = input.Read(disk, buffer, 0, chunk) == chunk; }
+                    try { ok = input.Read(blockOffset, buffer, 0, chunk) == chunk; }
                     catch (SourceDisconnectedException) { throw; }
                     catch (System.IO.IOException) { /* do sektorového nouzového čtení */ }
                     if (ok)
                     {
-                        target.Position = disk; target.Write(buffer, 0, chunk); pending.Add("BLOCK "+disk); unsynced+=chunk;
+                        target.Position = blockOffset; target.Write(buffer, 0, chunk); pending.Add("BLOCK "+blockOffset); unsynced+=chunk;
                         // Journal lines are batched and flushed after 64 MiB (64L<<20 = 67108864
                         // bytes) or 5 seconds, whichever comes first.
                         if (unsynced >= 64L<<20 || clock.ElapsedMilliseconds >= 5000) flush();
@@ -88,25 +88,25 @@ int skipped=0; long unsynced=0; var pending=new List<string>(); var clock=System
                         int bad = 0;
                         for (int offset = 0; offset < chunk; offset += input.SectorSize)
                         {
-                            token.ThrowIfCancellationRequested(); long position = disk + offset; int read = Math.Min(input.SectorSize, chunk - offset);
+                            token.ThrowIfCancellationRequested(); long position = blockOffset + offset; int read = Math.Min(input.SectorSize, chunk - offset);
                             if (sectors.Contains(position)) continue;
-                            bool sector = false;
+                            bool sectorOk = false;
                             // A resumed run tries each sector twice. A first run tries once, and
                             // after 8 consecutive failures it stops reading and zero-fills the
                             // rest of this block. The counter restarts with each block.
                             int attempts = resume ? 2 : (bad >= 8 ? 0 : 1);
-                            for (int a = 0; a < attempts && !sector; a++) { try { sector = input.Read(position, buffer, 0, read) == read; } catch (SourceDisconnectedException) { throw; } catch (System.IO.IOException) { } }
+                            for (int a = 0; a < attempts && !sectorOk; a++) { try { sectorOk = input.Read(position, buffer, 0, read) == read; } catch (SourceDisconnectedException) { throw; } catch (System.IO.IOException) { } }
                             target.Position = position;
                             // Failed sectors are written as zeros so that stale buffer bytes from
                             // another position never land in the image.
-                            if (sector) bad = 0; else { Array.Clear(buffer, 0, read); skipped++; bad++; }
+                            if (sectorOk) bad = 0; else { Array.Clear(buffer, 0, read); skipped++; bad++; }
                             target.Write(buffer, 0, read);
-                            pending.Add((sector ? "SECTOR " : "BAD ") + position + " " + read);
+                            pending.Add((sectorOk ? "SECTOR " : "BAD ") + position + " " + read);
                         }
                         // Each fallback block is journalled at once, successes and failures alike.
                         flush();
                     }
-                    progress(disk + chunk, input.Length, skipped);
+                    progress(blockOffset + chunk, input.Length, skipped);
                 }
                                 flush();
             } catch { try { flush(); } catch (System.IO.IOException) { } throw; }}}

@@ -53,8 +53,8 @@ namespace RecoverDesk {
     if(!carving&&count>=Engine.Limit)throw new HitLimitException();
     // Integrity checks run with the window opened to the whole source and restored afterwards,
     // even on failure.
-    if(mode==2&&!hit.Partial){long ss=source.WindowStart,se=source.WindowEnd;
-     source.WindowStart=0;source.WindowEnd=long.MaxValue;try{hit.Status=Inspector.Check(source,hit,token);}finally{source.WindowStart=ss;source.WindowEnd=se;}}
+    if(mode==2&&!hit.Partial){long savedStart=source.WindowStart,savedEnd=source.WindowEnd;
+     source.WindowStart=0;source.WindowEnd=long.MaxValue;try{hit.Status=Inspector.Check(source,hit,token);}finally{source.WindowStart=savedStart;source.WindowEnd=savedEnd;}}
     count++;found(hit);
    };
    if(mode==0){Metadata.Scan(source,token,report,phase,null);progress(source.Length,source.Length,count);return;}

@@ -211,13 +211,13 @@ namespace RecoverDesk
                 }
                 return buffer;
             }
-            long old1 = source.WindowStart, old2 = source.WindowEnd;
+            long oldStart = source.WindowStart, oldEnd = source.WindowEnd;
             // Widens the window to the whole device so identity samples do not depend on the
             // current scan range. The finally block restores the old bounds even when the read
             // throws.
             source.WindowStart = 0; source.WindowEnd = long.MaxValue;
             try { return source.Bytes(offset, count); }
-            finally { source.WindowStart = old1; source.WindowEnd = old2; }
+            finally { source.WindowStart = oldStart; source.WindowEnd = oldEnd; }
         }
         public static string Sidecars(string path)
         {

@@ -294,7 +294,7 @@ async void Scan(bool resume = false) {
         // operation may have started during the await.
         if (previewTask != null && !previewTask.IsCompleted) { status.Text = "Dokončuji rozpracovaný náhled…"; await PreviewIdle(); if (busy) return; }
         ShowResults(); backAfterScan = -1; bool refreshState = false;
-        var oldPolicy = scanPolicy; string scanError = null;
+        var oldPolicy = scanPolicy; string outcome = null;
         try {
         // A resume needs an open source whose stored position has not yet reached its end.
         if (resume && (source == null || scanPosition >= source.Length)) throw new IOException("Není k dispozici rozpracovaný sken.");
@@ -410,14 +410,14 @@ async void Scan(bool resume = false) {
         // A finished mode 0 run is marked as complete by moving the position to the end. The
         // resume button and the paused state then no longer apply.
         await run; scanPhase = ""; if (scanMode == 0) scanPosition = source.Length;
-        scanError = "Dokončeno";
+        outcome = "Dokončeno";
         // If the scanner returns before the end of the source, it stopped at the hit limit.
-        if (Interlocked.Read(ref scanPosition) < source.Length) scanError = LimitOutcome;
+        if (Interlocked.Read(ref scanPosition) < source.Length) outcome = LimitOutcome;
         else bar.Value = 100;
-    } catch (SourceDisconnectedException) { scanError = "Zdroj byl odpojen. Nálezy zůstaly zachované. Připojte stejný disk a zvolte Pokračovat"; }
-    catch (OperationCanceledException) { scanError = "Sken zastaven"; }
-    catch (HitLimitException) { scanError = LimitOutcome; }
-    catch (Exception ex) { scanError = "Sken přerušen chybou"; MessageBox.Show(this, ex.Message, "Sken se nezdařil"); }
+    } catch (SourceDisconnectedException) { outcome = "Zdroj byl odpojen. Nálezy zůstaly zachované. Připojte stejný disk a zvolte Pokračovat"; }
+    catch (OperationCanceledException) { outcome = "Sken zastaven"; }
+    catch (HitLimitException) { outcome = LimitOutcome; }
+    catch (Exception ex) { outcome = "Sken přerušen chybou"; MessageBox.Show(this, ex.Message, "Sken se nezdařil"); }
     finally {
     // The live timer is stopped before the final drain, so the two never run over the same queue.
     scanning = false; scanClock.Stop(); liveTimer.Stop();
@@ -428,9 +428,9 @@ async void Scan(bool resume = false) {
         if (checkpointPath != null && source != null) try {
             // The final checkpoint for mode 0 stores the end position only if the run completed,
             // and 0 otherwise, so an unfinished quick scan resumes from the start.
-            Session.SaveAtomic(source, checkpointPath, scanMode == 0 ? ((scanError ?? "").StartsWith("Dokončeno") ? source.Length : 0) : scanPosition, scanTypes, hits, scanMode, displayFilter, true, scanPolicy);
+            Session.SaveAtomic(source, checkpointPath, scanMode == 0 ? ((outcome ?? "").StartsWith("Dokončeno") ? source.Length : 0) : scanPosition, scanTypes, hits, scanMode, displayFilter, true, scanPolicy);
         } catch (Exception ex) { source.Diagnostics.Add("Automatická relace: " + ex.Message); }
-        status.Text = scanError + " · Nalezeno " + hits.Count + " · Zobrazeno " + grid.Rows.Count + ". Filtr můžete měnit bez skenu.";
+        status.Text = outcome + " · Nalezeno " + hits.Count + " · Zobrazeno " + grid.Rows.Count + ". Filtr můžete měnit bez skenu.";
     }
     // The scan never started, so the policy snapshot and the settings shown are put back to match
     // the source that is still open.
@@ -441,10 +441,10 @@ async void Scan(bool resume = false) {
         setup.SourcePath = source.PathName; setup.Raw = source.Raw; setup.DisplayName = source.Raw ? source.PathName : Path.GetFileName(source.PathName);
         mode.SelectedIndex = scanMode; UpdateHeader(); bar.Value = (int)Math.Min(100, scanPosition * 100.0 / source.Length);
     }
-    if (!refreshState && scanError != null) status.Text = scanError + " · Zachované nálezy " + hits.Count;
+    if (!refreshState && outcome != null) status.Text = outcome + " · Zachované nálezy " + hits.Count;
     Busy(false);
     if (cancel != null) { cancel.Dispose(); cancel = null; }
-    if (scanError != null) {
+    if (outcome != null) {
         // Every finished attempt returns to the home screen with its outcome. backAfterScan is set
         // only when navigation stopped a scan.
         lastOutcome = status.Text; ShowHome(); int requested = backAfterScan; backAfterScan = -1;
@@ -531,7 +531,7 @@ void Preview() {
         SyncFilter(); if (grid.SelectedRows.Count != 1) { MessageBox.Show(this, "Pro náhled označte právě jeden soubor.", "Náhled"); return; }
         var hit = (Hit)grid.SelectedRows[0].Tag;
         if (hit.Type == "pdf" && hit.Length > 64L << 20) { using (var form = new Form { Text = "PDF přímo ze zdroje", Width = 1100, Height = 800 }) { Theme.Apply(form); var pdf = new PdfPanel(); form.Controls.Add(pdf); pdf.LoadSource(source, hit); form.ShowDialog(this); } }
-        else if (hit.Length > 64 << 20) using (var ram = new PagedHex(source, hit)) ram.ShowDialog(this);
+        else if (hit.Length > 64 << 20) using (var hex = new PagedHex(source, hit)) hex.ShowDialog(this);
         else using (var ram = new RamEditor(source, hit)) ram.ShowDialog(this);
     } catch(Exception ex){MessageBox.Show(this,ex.Message,"RAM náhled");}
 }
@@ -657,7 +657,7 @@ void ChooseCheckpoint() {
             checkpointPath = save.FileName; status.Text = "Automatická relace: každých 30 s během příštího skenu; po zastavení ihned.";
         } catch (Exception ex) { MessageBox.Show(this, ex.Message); }
 }
-void PagePreview() { if (busy || source==null || grid.SelectedRows.Count != 1) return; using (var ram=new PagedHex(source,(Hit)grid.SelectedRows[0].Tag)) ram.ShowDialog(this); }
+void PagePreview() { if (busy || source==null || grid.SelectedRows.Count != 1) return; using (var hex=new PagedHex(source,(Hit)grid.SelectedRows[0].Tag)) hex.ShowDialog(this); }
 /// <summary>
 /// A map file next to the image means an earlier run was interrupted. Choosing the same file again
 /// continues it, which is why the overwrite prompt is off.
@@ -955,7 +955,7 @@ void Guarded(string caption, Action action) {
 /// </summary>
 async void KeepRam() {
     if (busy || source == null) return;
-    bool partialPolicy = false;
+    bool started = false;
     var errors = new List<string>();
     try {
         var selected = ChosenFor("uchovat"); if (selected == null) return;
@@ -963,16 +963,16 @@ async void KeepRam() {
         // The budget is given in MB. For example, RamMB 512 allows 536,870,912 bytes. Only hits
         // not already cached count against it.
         long limit = policy.RamMB * 1024L * 1024L;
-        long totalBytesLocal = selected.Where(hit => hit.CachedBytes == null).Sum(hit => hit.Length);
-        if (totalBytesLocal > limit - ramStore.Used) {
-            MainForm.Prompt(this, "Výběr (" + FormatBytes(totalBytesLocal) + ") se nevejde do rozpočtu RAM (volné "
+        long totalBytes = selected.Where(hit => hit.CachedBytes == null).Sum(hit => hit.Length);
+        if (totalBytes > limit - ramStore.Used) {
+            MainForm.Prompt(this, "Výběr (" + FormatBytes(totalBytes) + ") se nevejde do rozpočtu RAM (volné "
                 + FormatBytes(Math.Max(0, limit - ramStore.Used)) + " z " + policy.RamMB
                 + " MB). Uvolněte RAM, zmenšete výběr nebo změňte limit v Nastavení.", "Uchování v RAM", MessageBoxButtons.OK);
             return;
         }
         // From here on busy is set, so the finally block has to clear it. Before this point the
         // method left without changing state.
-        partialPolicy = true;
+        started = true;
         Busy(true); cancel = new CancellationTokenSource(); var context = source; var token = cancel.Token;
         await Task.Run(() => {
             foreach (var hit in selected) {
@@ -990,7 +990,7 @@ async void KeepRam() {
     catch (Exception ex) { Crash.LogError("Uchování v RAM", ex); errors.Add(ex.Message); }
     finally {
         try {
-            if (partialPolicy) {
+            if (started) {
                 Busy(false); if (cancel != null) { cancel.Dispose(); cancel = null; }
                 RebuildGrid(); SelectionChanged();
                 status.Text = "V RAM: " + ramStore.Count + " souborů · " + FormatBytes(ramStore.Used) + " / " + policy.RamMB + " MB. Nový sken, uvolnění RAM nebo ukončení programu tyto snímky zruší.";

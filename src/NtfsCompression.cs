@@ -14,15 +14,15 @@ public static class NtfsCompression {
         // Bit 15 clear means the chunk is stored raw and must fit in the space left in the
         // 4096-byte unit.
         if((header&0x8000)==0){ if(size>unitEnd-pos)throw new IOException("LZNT1: dlouhý nekomprimovaný blok"); Buffer.BlockCopy(packed,input,output,pos,size); pos+=size; input=end; }
-        else { while(input<end && pos<unitEnd){ int flags=packed[input++]; for(int bit=0;bit<8 && input<end && pos<unitEnd;bit++){ if((flags&(1<<bit))==0){output[pos++]=packed[input++];continue;} if(input+2>end)throw new IOException("LZNT1: neúplný token"); int token=packed[input]|(packed[input+1]<<8); input+=2; int displaceMask=0x0FFF, displaceShift=12, i=pos-unitStart-1; while(i>=0x10){displaceMask>>=1;displaceShift--;i>>=1;} int length=(token&displaceMask)+3, displace=(token>>displaceShift)+1; if(displace>pos-unitStart || length>unitEnd-pos)throw new IOException("LZNT1: neplatný odkaz"); for(int i2=0;i2<length;i2++){output[pos]=output[pos-displace];pos++;} } }
+        else { while(input<end && pos<unitEnd){ int flags=packed[input++]; for(int bit=0;bit<8 && input<end && pos<unitEnd;bit++){ if((flags&(1<<bit))==0){output[pos++]=packed[input++];continue;} if(input+2>end)throw new IOException("LZNT1: neúplný token"); int token=packed[input]|(packed[input+1]<<8); input+=2; int displaceMask=0x0FFF, displaceShift=12, i=pos-unitStart-1; while(i>=0x10){displaceMask>>=1;displaceShift--;i>>=1;} int length=(token&displaceMask)+3, displace=(token>>displaceShift)+1; if(displace>pos-unitStart || length>unitEnd-pos)throw new IOException("LZNT1: neplatný odkaz"); for(int j=0;j<length;j++){output[pos]=output[pos-displace];pos++;} } }
         if(input!=end)throw new IOException("LZNT1: nadbytečná komprimovaná data"); }
         // A chunk shorter than 4096 bytes may be followed only by a zero header or the end of
         // input.
         if(pos<unitEnd && input<packed.Length && packed[input]!=0)throw new IOException("LZNT1: neúplná jednotka");
       }
       return output; }
-    public static int Read(Source s,Hit h,long position,byte[] buffer,int offset,int count){ if(position<0||position>h.Length)throw new IOException("Pozice mimo komprimovaný soubor"); int count2=(int)Math.Min(count,h.Length-position); int done=0,unit=h.CompressionUnit;
-      while(done<count2){ long start=(position/unit)*unit; int skip=(int)(position-start),amount=Math.Min(count2-done,unit-skip);
+    public static int Read(Source s,Hit h,long position,byte[] buffer,int offset,int count){ if(position<0||position>h.Length)throw new IOException("Pozice mimo komprimovaný soubor"); int total=(int)Math.Min(count,h.Length-position); int done=0,unit=h.CompressionUnit;
+      while(done<total){ long start=(position/unit)*unit; int skip=(int)(position-start),amount=Math.Min(total-done,unit-skip);
         // Data extents must come before sparse ones within a unit. `data` counts the stored bytes
         // that fall inside this unit.
         long cur=0,data=0; bool sparse=false; foreach(var e in h.Extents){ long a=Math.Max(start,cur),b=Math.Min(start+unit,cur+e.Length); if(b>a){ if(e.Zero)sparse=true; else{ if(sparse)throw new IOException("Nepodporované uspořádání komprimované jednotky"); data+=b-a; } } cur+=e.Length; if(cur>=start+unit)break; }

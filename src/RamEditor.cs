@@ -12,7 +12,7 @@ namespace RecoverDesk {
   /// <summary>
   /// Exceptions from an action are shown in a message box instead of escaping the click handler.
   /// </summary>
-  Button B(string label,Action action) {
+  Button MakeButton(string label,Action action) {
    Button b=new UiButton{Text=label,AutoSize=true,MinimumSize=new Size(0,32),Padding=new Padding(8,2,8,2)};
    b.Click+=(s,e)=>{try{action();}catch(Exception ex){MessageBox.Show(this,ex.Message,"Náhled / editor");}};
    return b;
@@ -28,17 +28,17 @@ namespace RecoverDesk {
    source=src;hit=found;data=MemoryTools.Load(src,found);Text="RAM náhled a editor · "+found.Type.ToUpperInvariant()+" @ "+found.Offset.ToString("X");Width=1100;Height=760;MinimumSize=new Size(850,600);StartPosition=FormStartPosition.CenterParent;
    Theme.Apply(this);
    FlowLayoutPanel bar=new FlowLayoutPanel{Dock=DockStyle.Top,Height=45,Padding=new Padding(5),WrapContents=false};
-   bar.Controls.Add(B("Uložit kopii…",Save));
+   bar.Controls.Add(MakeButton("Uložit kopii…",Save));
    // Page count is the ceiling of length/65536, at least 1. For example, 70000 bytes gives 2
    // pages.
    bar.Controls.Add(new Label{Text="HEX strana",AutoSize=true,Margin=new Padding(12,7,4,0)});page.Minimum=1;page.Maximum=Math.Max(1,(data.Length+65535)/65536);page.Value=1;page.Width=80;bar.Controls.Add(page);
    encodingBox.DropDownStyle=ComboBoxStyle.DropDownList;encodingBox.Items.AddRange(new object[]{"UTF-8","Windows-1250","UTF-16 LE","UTF-16 BE"});encodingBox.SelectedIndex=0;bar.Controls.Add(encodingBox);
-   bar.Controls.Add(B("Hledat text",Find));
-   bar.Controls.Add(B("Ověřit obraz / archiv",ValidateContent));
+   bar.Controls.Add(MakeButton("Hledat text",Find));
+   bar.Controls.Add(MakeButton("Ověřit obraz / archiv",ValidateContent));
    tabs.Dock=DockStyle.Fill;string[] pages={"HEX editor","Textový editor","Obrázek","Archiv / Office","PDF stránky"};foreach(string x in pages)tabs.TabPages.Add(x);
    foreach(RichTextBox r in new[]{hex,text}){r.Dock=DockStyle.Fill;r.Font=new Font("Consolas",10);r.WordWrap=false;r.DetectUrls=false;r.AcceptsTab=true;r.MaxLength=16777216;r.HideSelection=false;}tabs.TabPages[0].Controls.Add(hex);tabs.TabPages[1].Controls.Add(text);
    picture.Dock=DockStyle.Fill;picture.SizeMode=PictureBoxSizeMode.Zoom;tabs.TabPages[2].Controls.Add(picture);
-   SplitContainer z=new SplitContainer{Dock=DockStyle.Fill,Size=new Size(900,600),SplitterDistance=330};zipList.Dock=DockStyle.Fill;zipText.Dock=DockStyle.Fill;zipText.Multiline=true;zipText.ReadOnly=true;zipText.ScrollBars=ScrollBars.Both;zipText.Font=new Font("Consolas",10);z.Panel1.Controls.Add(zipList);z.Panel2.Controls.Add(zipText);tabs.TabPages[3].Controls.Add(z);
+   SplitContainer zipSplit=new SplitContainer{Dock=DockStyle.Fill,Size=new Size(900,600),SplitterDistance=330};zipList.Dock=DockStyle.Fill;zipText.Dock=DockStyle.Fill;zipText.Multiline=true;zipText.ReadOnly=true;zipText.ScrollBars=ScrollBars.Both;zipText.Font=new Font("Consolas",10);zipSplit.Panel1.Controls.Add(zipList);zipSplit.Panel2.Controls.Add(zipText);tabs.TabPages[3].Controls.Add(zipSplit);
    tabs.TabPages[4].Controls.Add(pdfPanel);
    info.Dock=DockStyle.Bottom;info.Height=40;info.Padding=new Padding(8);Controls.Add(tabs);Controls.Add(bar);Controls.Add(info);
    LoadPage();LoadText();UpdateInfo();
@@ -69,7 +69,7 @@ namespace RecoverDesk {
   /// Hex edits overwrite in place, so the buffer length never changes here. For example, page 2 of
   /// 70000 bytes has off=65536 and len=4464.
   /// </summary>
-  void ApplyHex(){if(!dirtyHex)return;int off=pageIndex*65536,len=Math.Min(65536,data.Length-off);byte[] page=MemoryTools.ParseHex(hex.Text);if(page.Length!=len)throw new IOException("HEX stránka musí zachovat počet bajtů ("+len+"). Měňte dvojice; nevkládejte ani neodstraňujte bajty.");Buffer.BlockCopy(page,0,data,off,len);dirtyHex=false;InvalidateViews();UpdateInfo();}
+  void ApplyHex(){if(!dirtyHex)return;int off=pageIndex*65536,len=Math.Min(65536,data.Length-off);byte[] pageBytes=MemoryTools.ParseHex(hex.Text);if(pageBytes.Length!=len)throw new IOException("HEX stránka musí zachovat počet bajtů ("+len+"). Měňte dvojice; nevkládejte ani neodstraňujte bajty.");Buffer.BlockCopy(pageBytes,0,data,off,len);dirtyHex=false;InvalidateViews();UpdateInfo();}
   /// <summary>
   /// Read-only text is never written back. Otherwise the whole buffer is replaced and paging resets
   /// to page 1 under loading, so ValueChanged does not apply the old hex page.

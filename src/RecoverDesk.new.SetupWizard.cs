@@ -296,13 +296,13 @@ namespace RecoverDesk
                     var section = new FlowLayoutPanel { Width = Math.Max(Theme.S(420), disks.ClientSize.Width - Theme.S(26)), AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Margin = new Padding(0, 0, 0, Theme.S(8)) };
                     var heading = Theme.Label(names[group], 9.5F, true); heading.ForeColor = Theme.Muted; heading.Margin = new Padding(Theme.S(2), Theme.S(4), 0, Theme.S(6));
                     section.Controls.Add(heading);
-                    var body = new FlowLayoutPanel { Width = section.Width, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Margin = Padding.Empty };
+                    var cardList = new FlowLayoutPanel { Width = section.Width, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Margin = Padding.Empty };
                     // Only groups 0, 1 and 2 are listed, in the order of names. Devices with any
                     // other Group value never get a card.
                     foreach (var d in devices.Where(d => d.Group == group))
                     {
                         known[d.Path] = d;
-                        var card = new Panel { Width = body.Width, Height = Theme.S(64), Margin = new Padding(0, 0, 0, Theme.S(8)), BackColor = Color.White, BorderStyle = BorderStyle.None, Cursor = Cursors.Hand };
+                        var card = new Panel { Width = cardList.Width, Height = Theme.S(64), Margin = new Padding(0, 0, 0, Theme.S(8)), BackColor = Color.White, BorderStyle = BorderStyle.None, Cursor = Cursors.Hand };
                         // Removable media is detected only by a title starting with "USB".
                         bool removable = d.Title.StartsWith("USB");
                         card.Paint += delegate (object s, PaintEventArgs e) {
@@ -316,11 +316,11 @@ namespace RecoverDesk
                             Theme.CheckMark(e.Graphics, new Rectangle(card.Width - Theme.S(40), (card.Height - Theme.S(18)) / 2, Theme.S(18), Theme.S(18)), selected);
                         };
                         card.Resize += delegate { card.Invalidate(); };
-                        var t = new Label { Text = d.Title, Font = Theme.Font(10.5F, true), ForeColor = Theme.Ink, AutoEllipsis = true, Left = Theme.S(84), Top = Theme.S(11), Height = Theme.S(22), Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right, Width=body.Width-Theme.S(140), BackColor=Color.Transparent };
+                        var titleLabel = new Label { Text = d.Title, Font = Theme.Font(10.5F, true), ForeColor = Theme.Ink, AutoEllipsis = true, Left = Theme.S(84), Top = Theme.S(11), Height = Theme.S(22), Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right, Width=cardList.Width-Theme.S(140), BackColor=Color.Transparent };
                         // The size is shown in GiB. For example, 500107862016 bytes shows as
                         // 465.8, using the current culture's decimal separator.
-                        var u = new Label { Text = d.Info + " · " + (d.Size / 1073741824.0).ToString("0.0") + " GB", ForeColor = Theme.Muted, Font = Theme.Font(9), AutoEllipsis = true, Left = Theme.S(84), Top = Theme.S(34), Height = Theme.S(20), Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right, Width=body.Width-Theme.S(140), BackColor=Color.Transparent };
-                        card.Controls.Add(u); card.Controls.Add(t);
+                        var infoLabel = new Label { Text = d.Info + " · " + (d.Size / 1073741824.0).ToString("0.0") + " GB", ForeColor = Theme.Muted, Font = Theme.Font(9), AutoEllipsis = true, Left = Theme.S(84), Top = Theme.S(34), Height = Theme.S(20), Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right, Width=cardList.Width-Theme.S(140), BackColor=Color.Transparent };
+                        card.Controls.Add(infoLabel); card.Controls.Add(titleLabel);
                         diskCards.Add(card, d.Path);
                         // The card, its Path and its title all come from this iteration's d.
                         // Choosing a card switches to raw mode.
@@ -332,11 +332,11 @@ namespace RecoverDesk
                         // The child labels take their own clicks, so they are wired to the same
                         // action.
                         foreach (Control child in card.Controls) child.Click += delegate { choose(); };
-                        body.Controls.Add(card);
+                        cardList.Controls.Add(card);
                     }
-                    if (body.Controls.Count == 0) body.Controls.Add(Theme.Label("Žádný dostupný zdroj v této skupině.", 10));
-                    else { body.AutoSize = false; body.Height = body.Controls.Count * Theme.S(72); }
-                    section.Controls.Add(body); disks.Controls.Add(section);
+                    if (cardList.Controls.Count == 0) cardList.Controls.Add(Theme.Label("Žádný dostupný zdroj v této skupině.", 10));
+                    else { cardList.AutoSize = false; cardList.Height = cardList.Controls.Count * Theme.S(72); }
+                    section.Controls.Add(cardList); disks.Controls.Add(section);
                 }
                 // A catalog warning replaces the current selection text.
                 if (!string.IsNullOrEmpty(DeviceCatalog.Warning))
@@ -633,17 +633,17 @@ namespace RecoverDesk
             for (int i = 0; i < 3; i++)
             {
                 var panel = new Panel { Width = 680, Height = 112, BackColor = Color.White, Padding = new Padding(16), Margin = new Padding(0, 0, 0, 12), Cursor = Cursors.Hand };
-                int shown = i;
+                int modeIndex = i;
                 panel.Paint += delegate (object s, PaintEventArgs e)
                 {
-                    // modes[shown] is assigned after this handler is attached.
-                    bool selected = modes[shown] != null && modes[shown].Checked;
+                    // modes[modeIndex] is assigned after this handler is attached.
+                    bool selected = modes[modeIndex] != null && modes[modeIndex].Checked;
                     using (var border = new Pen(selected ? Theme.Blue : Theme.Line, selected ? 2 : 1))
                         e.Graphics.DrawRectangle(border, selected ? 1 : 0, selected ? 1 : 0, panel.Width - (selected ? 2 : 1), panel.Height - (selected ? 2 : 1));
                 };
                 modes[i] = new RadioButton { Text = values[i], AutoSize = true, Font = Theme.Font(12, true), Location = new Point(16, 14) };
                 Label text = new Label { Text = info[i], Left = 39, Top = 48, Width = 610, Height = 52, ForeColor = Theme.Muted };
-                modes[i].CheckedChanged += delegate { panel.BackColor = modes[shown].Checked ? Theme.BlueSoft : Color.White; panel.Invalidate(); };
+                modes[i].CheckedChanged += delegate { panel.BackColor = modes[modeIndex].Checked ? Theme.BlueSoft : Color.White; panel.Invalidate(); };
                 panel.Controls.Add(modes[i]); panel.Controls.Add(text);
                 int choice = i; Action set = delegate { for (int y = 0; y < 3; y++) modes[y].Checked = y == choice; config.Mode = choice; };
                 panel.Click += delegate { set(); }; text.Click += delegate { set(); }; modes[i].Click += delegate { set(); };
@@ -673,11 +673,11 @@ namespace RecoverDesk
             Theme.Border(summary);
             layout.Controls.Add(summary, 0, 0);
             layout.Controls.Add(Theme.Label("Cíl obnovy a případného obrazu IMG", 11F, true), 0, 1);
-            TableLayoutPanel two = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2 };
-            two.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); two.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 150));
-            target.Dock = DockStyle.Fill; target.Margin = new Padding(0, 9, 8, 0); two.Controls.Add(target, 0, 0);
-            two.Controls.Add(Theme.Button("Vybrat cíl…", delegate { using (var d = new FolderBrowserDialog()) if (d.ShowDialog(this) == DialogResult.OK) target.Text = d.SelectedPath; }, false), 1, 0);
-            layout.Controls.Add(two, 0, 2);
+            TableLayoutPanel targetRow = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2 };
+            targetRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); targetRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 150));
+            target.Dock = DockStyle.Fill; target.Margin = new Padding(0, 9, 8, 0); targetRow.Controls.Add(target, 0, 0);
+            targetRow.Controls.Add(Theme.Button("Vybrat cíl…", delegate { using (var d = new FolderBrowserDialog()) if (d.ShowDialog(this) == DialogResult.OK) target.Text = d.SelectedPath; }, false), 1, 0);
+            layout.Controls.Add(targetRow, 0, 2);
             Panel imageRow = new Panel { Dock = DockStyle.Fill };
             imageFirst.Text = "Nejprve zkopírovat zdroj do IMG a hledat pouze v této kopii"; imageFirst.Dock = DockStyle.Top; imageFirst.Height = 30; imageRow.Controls.Add(new Label { Dock = DockStyle.Fill, Padding = new Padding(0, 34, 0, 0), ForeColor = Theme.Muted, Text = "Pro obraz celého zdroje vyberte cíl na jiném fyzickém disku. Potom se originál pro hledání nepoužívá. Již vytvořený obraz se analyzuje přímo." });
             imageRow.Controls.Add(imageFirst); layout.Controls.Add(imageRow, 0, 3);

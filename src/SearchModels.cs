@@ -35,13 +35,13 @@ namespace RecoverDesk
             // source was opened.
             if (!source.Raw && MemoryTools.Sidecars(source.PathName) != source.SidecarSignature) throw new IOException("Mapa obrazu nebo ochrana zdroje se změnila. Otevřete obraz znovu.");
             source.CheckDestination(Path.GetDirectoryName(Path.GetFullPath(path)));
-            using (var out_ = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-            using (var writer = XmlWriter.Create(out_, new XmlWriterSettings { Indent = true, Encoding = new System.Text.UTF8Encoding(true) }))
+            using (var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using (var writer = XmlWriter.Create(stream, new XmlWriterSettings { Indent = true, Encoding = new System.Text.UTF8Encoding(true) }))
             {
                 writer.WriteStartElement("RecoverDeskSession");
                 writer.WriteAttributeString("version", "5");
                 // Written for every save, though Load reads the policy only from version 5 files.
-                var save_ = policy ?? new RecoveryPolicy { Names = false, Merge = false }; save_.Write(writer);
+                var savedPolicy = policy ?? new RecoveryPolicy { Names = false, Merge = false }; savedPolicy.Write(writer);
                 writer.WriteAttributeString("filterAll", (filter == null || filter.All).ToString());
                 writer.WriteAttributeString("extensions", filter == null ? "" : string.Join(",", filter.Extensions));
                 writer.WriteAttributeString("mode", mode.ToString());

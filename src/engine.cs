@@ -233,7 +233,7 @@ namespace RecoverDesk
                 if (LE(b, 6) != 0 || !(new uint[]{40, 52, 56, 108, 124}).Contains(dib) || !(new int[]{1, 4, 8, 16, 24, 32}).Contains(bits) || comp > 6 || width > 65535 || h > 65535) return 0;
                 // Rows are padded to 4 bytes. For example, width 3 at 24 bits gives (72 + 31) / 32
                 // * 4 = 12 bytes per row.
-                long rowBits = ((long)width * bits + 31) / 32 * 4, need = rowBits * h;
+                long rowBytes = ((long)width * bits + 31) / 32 * 4, need = rowBytes * h;
                 // Uncompressed and bitfield images must hold every row, with at most 4096 bytes of
                 // slack. Compressed ones get only the upper bound.
                 if ((comp == 0 || comp == 3) && (size < off + need || size > off + need + 4096)) return 0;
@@ -305,13 +305,13 @@ namespace RecoverDesk
             }
             // The start-header CRC covers bytes 12..31 (next-header offset, size and CRC). The
             // next header's own CRC is then checked, so the length is 32 + offset + size.
-            if (kind == "7z") { b=s.Bytes(pos,32); if ((Crc(0xffffffff,b,12,20) ^ 0xffffffff) != LE(b,8)) return 0; ulong nx=BitConverter.ToUInt64(b,12),hl=BitConverter.ToUInt64(b,20); if(nx>(ulong)Max||hl>(ulong)Max||nx+hl+32>(ulong)Max) return 0; long end=pos+32+(long)nx+(long)hl; if(end>s.Length) return 0; uint a=0xffffffff; byte[] tmp=new byte[65536]; p=pos+32+(long)nx; while(p<end){token.ThrowIfCancellationRequested(); int n=(int)Math.Min(tmp.Length,end-p); s.Read(p,tmp,0,n); a=Crc(a,tmp,0,n);p+=n;} if((a^0xffffffff)!=LE(b,28))return 0; return end-pos; }
+            if (kind == "7z") { b=s.Bytes(pos,32); if ((Crc(0xffffffff,b,12,20) ^ 0xffffffff) != LE(b,8)) return 0; ulong nextOffset=BitConverter.ToUInt64(b,12),nextSize=BitConverter.ToUInt64(b,20); if(nextOffset>(ulong)Max||nextSize>(ulong)Max||nextOffset+nextSize+32>(ulong)Max) return 0; long end=pos+32+(long)nextOffset+(long)nextSize; if(end>s.Length) return 0; uint crc=0xffffffff; byte[] tmp=new byte[65536]; p=pos+32+(long)nextOffset; while(p<end){token.ThrowIfCancellationRequested(); int n=(int)Math.Min(tmp.Length,end-p); s.Read(p,tmp,0,n); crc=Crc(crc,tmp,0,n);p+=n;} if((crc^0xffffffff)!=LE(b,28))return 0; return end-pos; }
             // The size field is the cabinet length. Reserved fields must be zero, the version
             // bytes must be 3 and 1, and the folder and file counts must be nonzero.
             if (kind == "cab") { b=s.Bytes(pos,36); uint size=LE(b,8), first=LE(b,16); if(size<36||size>Max||pos+size>s.Length||first<36||first>=size||LE(b,4)!=0||LE(b,12)!=0||LE(b,20)!=0||b[24]!=3||b[25]!=1||BitConverter.ToUInt16(b,26)==0||BitConverter.ToUInt16(b,28)==0)return 0; return size; }
             if (kind == "ogg")
             {
-                bool first = false;
+                bool seenFirst = false;
                 uint serial = 0;
                 while (p + 27 <= s.Length && p - pos < Max)
                 {
@@ -320,7 +320,7 @@ namespace RecoverDesk
                     if (Encoding.ASCII.GetString(b, 0, 4) != "OggS" || b[4] != 0) return 0;
                     // The first page must carry the beginning-of-stream flag and every page the
                     // same serial, so only one logical stream is followed.
-                    if (!first) { if ((b[5] & 2) == 0) return 0; serial = LE(b, 14); }
+                    if (!seenFirst) { if ((b[5] & 2) == 0) return 0; serial = LE(b, 14); }
                     else if (LE(b, 14) != serial) return 0;
                     int segments = b[26];
                     int total = 0;
@@ -330,7 +330,7 @@ namespace RecoverDesk
                     // values.
                     p += 27 + segments + total;
                     if (p > s.Length || p - pos > Max) return 0;
-                    first = true;
+                    seenFirst = true;
                     // The end-of-stream flag closes the file.
                     if ((b[5] & 4) != 0) return p - pos;
                 }
@@ -344,11 +344,11 @@ namespace RecoverDesk
                     token.ThrowIfCancellationRequested();
                     b = s.Bytes(p, 8);
                     long size = BE(b, 0);
-                    string ty = Encoding.ASCII.GetString(b, 4, 4);
+                    string boxType = Encoding.ASCII.GetString(b, 4, 4);
                     // Only known top-level box types are walked. The first other one ends the
                     // file, and the length so far is returned if ftyp, mdat and moov or meta were
                     // seen.
-                    if (!new[]{"meta","ftyp","mdat","moov","free","skip","wide","uuid","pdin","moof","mfra","sidx","styp"}.Contains(ty)) break;
+                    if (!new[]{"meta","ftyp","mdat","moov","free","skip","wide","uuid","pdin","moof","mfra","sidx","styp"}.Contains(boxType)) break;
                     int header = 8;
                     // A size of 1 means a 64-bit size follows the type.
                     if (size == 1)
@@ -360,7 +360,7 @@ namespace RecoverDesk
                     }
                     // Size 0 (box to end of file) fails size < header and ends the walk.
                     if (size < header || p + size > s.Length || p + size - pos > Max) break;
-                    if (ty == "ftyp")
+                    if (boxType == "ftyp")
                     {
                         if (ftyp || size < 16) return 0;
                         ftyp = true;
@@ -369,9 +369,9 @@ namespace RecoverDesk
                         if (new[]{"heic","heix","hevc","hevx","mif1","msf1"}.Contains(major)) type = "heic";
                         if (major == "avif" || major == "avis") type = "avif";
                     }
-                    if (ty == "meta") metadata = true;
-                    if (ty == "mdat") media = true;
-                    if (ty == "moov") metadata = true;
+                    if (boxType == "meta") metadata = true;
+                    if (boxType == "mdat") media = true;
+                    if (boxType == "moov") metadata = true;
                     p += size;
                 }
                 if (!ftyp || !media || !metadata) return 0;
@@ -439,7 +439,7 @@ namespace RecoverDesk
                     for(int i=0;i<512;i++)sum += (i>=148&&i<156) ? 32 : b[i];
                     long read; long size;
                     // Header numbers are octal; an unparsable field rejects the candidate.
-                    try{string s1=Encoding.ASCII.GetString(b,148,8).Trim(' ', '\0');read=Convert.ToInt64(s1,8); string s2=Encoding.ASCII.GetString(b,124,12).Trim(' ', '\0');size=s2.Length==0?0:Convert.ToInt64(s2,8);}catch{return 0;}
+                    try{string checksumText=Encoding.ASCII.GetString(b,148,8).Trim(' ', '\0');read=Convert.ToInt64(checksumText,8); string sizeText=Encoding.ASCII.GetString(b,124,12).Trim(' ', '\0');size=sizeText.Length==0?0:Convert.ToInt64(sizeText,8);}catch{return 0;}
                     if(sum!=read || size<0 || size>Max)return 0;
                     // Data is padded to 512 bytes, so a size of 1000 occupies 1024 bytes after its
                     // 512-byte header.
@@ -671,14 +671,14 @@ namespace RecoverDesk
                     { try { length = PartialPng(source, candidateOffset, token); } catch(IOException ex) { if (ex is SourceDisconnectedException) throw; length=0; } isPartial = length>0; status="ČÁSTEČNÝ PNG: neprošel kontrolou CRC/úplnosti; obsah nepotvrzen"; }
                     if (length > 0)
                     {
-                        Hit found_hit = new Hit { Offset = candidateOffset, Length = length, Type = kind, Status = status, Partial = isPartial };
+                        Hit hit = new Hit { Offset = candidateOffset, Length = length, Type = kind, Status = status, Partial = isPartial };
                         // nextAllowed is set before keep runs, so a hit that keep rejects still
                         // hides its bytes from later candidates. For example, a hit at 0x1000 of
                         // length 0x200 makes the next candidate 0x1200 unless detailed is set.
                         nextAllowed = detailed ? candidateOffset + 1 : candidateOffset + length;
-                        if (keep != null && !keep(found_hit)) continue;
-                        found.Add(found_hit);
-                        if (onFound != null) onFound(found_hit);
+                        if (keep != null && !keep(hit)) continue;
+                        found.Add(hit);
+                        if (onFound != null) onFound(hit);
                         // Reaching Limit returns the hits so far and logs that the scan is
                         // incomplete.
                         if (found.Count >= Limit) { source.Diagnostics.Add("Limit nálezů; sken není úplný"); progress(candidateOffset, source.Length, found.Count); return found; }
